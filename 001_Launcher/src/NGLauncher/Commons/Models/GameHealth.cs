@@ -1,0 +1,13 @@
+namespace NG.Launcher
+{
+    public enum GameHealth
+    {
+        Loading,
+        LoadingSlow,
+        Running,
+        Hung,
+        NoWindow,
+        Crashed,
+        Exited,
+    }
+}

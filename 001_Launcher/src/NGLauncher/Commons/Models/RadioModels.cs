@@ -1,0 +1,10 @@
+namespace NG.Launcher
+{
+    public enum RadioState
+    {
+        Stopped,
+        Connecting,
+        Playing,
+        Offline
+    }
+}

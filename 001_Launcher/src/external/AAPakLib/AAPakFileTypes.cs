@@ -1,0 +1,10 @@
+namespace ObmeLor.Commons.Utils.AAPak
+{
+    public enum PakFileType
+    {
+        TypeA,
+        TypeB,
+        CSV,
+        TypeF,
+    } 
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace App.Launcher;
+
+public static class WindowHelper
+{
+    public static void FitToScreen(Window w, double designW, double designH, double maxScale)
+    {
+        Rect wa = SystemParameters.WorkArea;
+        double s = Math.Min(maxScale, Math.Min(wa.Width * 0.6 / designW, wa.Height * 0.7 / designH));
+        w.Width = Math.Round(designW * s);
+        w.Height = Math.Round(designH * s);
+    }
+
+    public static readonly DependencyProperty IconProperty =
+        DependencyProperty.RegisterAttached("Icon", typeof(string), typeof(WindowHelper), new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.Inherits));
+    public static string GetIcon(DependencyObject d) => (string)d.GetValue(IconProperty);
+    public static void SetIcon(DependencyObject d, string v) => d.SetValue(IconProperty, v);
+
+    public static readonly DependencyProperty HasTextProperty =
+        DependencyProperty.RegisterAttached("HasText", typeof(bool), typeof(WindowHelper), new PropertyMetadata(false));
+    public static bool GetHasText(DependencyObject d) => (bool)d.GetValue(HasTextProperty);
+    public static void SetHasText(DependencyObject d, bool v) => d.SetValue(HasTextProperty, v);
+
+    // PasswordBox has no Text/TextChanged and its Password isn't a bindable dependency
+    // property, so `HasText` has to be a separate attached prop driven off PasswordChanged.
+    public static readonly DependencyProperty WatchProperty = DependencyProperty.RegisterAttached(
+        "Watch", typeof(bool), typeof(WindowHelper), new PropertyMetadata(false, (d, e) =>
+        {
+            if (d is PasswordBox pb && (bool)e.NewValue)
+                pb.PasswordChanged += (_, _) => SetHasText(pb, pb.Password.Length > 0);
+        }));
+    public static bool GetWatch(DependencyObject d) => (bool)d.GetValue(WatchProperty);
+    public static void SetWatch(DependencyObject d, bool v) => d.SetValue(WatchProperty, v);
+
+}

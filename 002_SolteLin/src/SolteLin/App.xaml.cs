@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NG.Setup;
+
+public partial class App : Application
+{
+}
