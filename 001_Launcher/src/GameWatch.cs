@@ -16,7 +16,7 @@ public sealed class GameWatchState
     public bool HadWindow { get; private set; }
     public DateTime? NoWindowSince { get; private set; }
     public DateTime? HungSince { get; private set; }
-    public GameHealth Health { get; private set; } = GameHealth.Starting;
+    public GameHealth Health { get; private set; } = GameHealth.Loading;
 
     public static readonly TimeSpan SlowLoading = TimeSpan.FromSeconds(75);
     public static readonly TimeSpan FirstWindowGrace = TimeSpan.FromMinutes(5);
@@ -59,7 +59,7 @@ public sealed class GameWatchState
         {
             var elapsed = Elapsed(now);
             if (elapsed >= FirstWindowGrace) return Health = GameHealth.NoWindow;
-            return Health = elapsed >= SlowLoading ? GameHealth.Slow : GameHealth.Starting;
+            return Health = elapsed >= SlowLoading ? GameHealth.LoadingSlow : GameHealth.Loading;
         }
 
         return Health = GameHealth.Running;

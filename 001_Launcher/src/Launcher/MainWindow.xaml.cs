@@ -1,10 +1,10 @@
 using System.IO;
 using System.Media;
 using System.Windows;
-using NG.Launcher.Ui;
+using static NG.Launcher.Ui;
 using System.Windows.Threading;
 using System.Diagnostics;
-using NG.Shared;
+using NG.Shared; using Manifest = NG.Shared.Manifest;
 using SoltaNor.Launcher;
 using System.Windows.Input;
 using System.IO.Compression;
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
         _ntfUnread = 0;
         NtfBell.Visibility = Visibility.Collapsed;
         NtfPanel.Visibility = Visibility.Collapsed;
-        HideToast(popNext: false);
+        HideToast(animate: false);
         NtfList.ItemsSource = null;
         SetNoticeBadge(0);
     }

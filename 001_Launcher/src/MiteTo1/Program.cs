@@ -84,6 +84,5 @@ namespace NG.Launcher
             }
         }
 
-        private enum FileCheckMode { Normal, PreLaunch, AfterCrash, Manual }
     }
 }

@@ -80,8 +80,9 @@ public partial class MainWindow : Window
         public List<MessageRow> Messages => t.Messages.Select(m => new MessageRow(m)).ToList();
     }
     /// <summary>Одно сообщение переписки в лаунчере: кто написал и когда.</summary>
-    public sealed class MessageRow(SupportMessage m)
+    public sealed partial class MessageRow(SupportMessage m)
     {
+        private readonly SupportMessage brk = m;
         public string Title => m.FromStaff ? Loc.T("sup_staff") : Loc.T("sup_you");
         public string Time => "  " + DateTimeOffset.FromUnixTimeSeconds(m.At).ToLocalTime().ToString("dd.MM HH:mm");
         public string Text => m.Text;

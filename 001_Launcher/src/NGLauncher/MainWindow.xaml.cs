@@ -22,7 +22,7 @@ using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 
 
-namespace TELRERIX.Launcher;
+namespace NG.Launcher;
 
 public partial class MainWindow : Window
 {

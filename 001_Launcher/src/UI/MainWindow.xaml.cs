@@ -10,7 +10,7 @@ using System.Windows.Threading;
 using SoltaNor.Launcher;
 using Microsoft.Win32;
 
-namespace TELRERIX.Launcher;
+namespace NG.Launcher;
 
 public partial class MainWindow
 {

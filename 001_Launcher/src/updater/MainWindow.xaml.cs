@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using System.Diagnostics; using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
@@ -33,7 +33,7 @@ public partial class MainWindow : Window
             _plan = await Task.Run(() => updater.CheckAsync(manifest, fullVerify, progress, token), token);
             if (gen != _checkGen) return;
             if (fullVerify) _fullVerifiedFiles = manifest.Files.Count;
-            if (_fileCheckMode != FileCheckMode.Auto && !_plan.IsEmpty)
+            if (_fileCheckMode != FileCheckMode.Normal && !_plan.IsEmpty)
                 Log.Write($"перевірка файлів ({_fileCheckMode}{(fullVerify ? ", SHA-256 усіх" : "")}): не збігаються {_plan.Files.Count} з {manifest.Files.Count}: "
                     + string.Join(", ", _plan.Files.Take(15).Select(f => f.Path)) + (_plan.Files.Count > 15 ? " …" : "")
                     + (_plan.FreshInstall ? " [немає exe — повне встановлення]" : ""));
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
                 SetState(GameState.Ready, "st_ready");
                 string dir = _s.InstallDir;
                 _ = Task.Run(() => GameLocation.Remember(dir));
-                if (_fileCheckMode == FileCheckMode.Auto || _fileCheckMode == FileCheckMode.Manual)
+                if (_fileCheckMode == FileCheckMode.Normal || _fileCheckMode == FileCheckMode.Manual)
                     DetectStaleGamesAsync();
             }
             else if (_plan.FreshInstall)
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
     private async Task OfferRuntimesAfterFailureAsync(int exitCode)
     {
         var exe = new Updater(_s.InstallDir).GameExe;
-        if (await ShowMissingGameDllsAsync(exe, "exit_dll", exitCode) is not null) return;
+        if (await ShowMissingGameDllsAsync(exe, "exit_dll", exitCode, null, false) is not null) return;
         var miss = await Task.Run(() => GameRuntimes.Check(exe));
         Log.Write($"гра не стартувала (0x{(uint)exitCode:X8}): бракує {(miss.Count == 0 ? "нічого (компоненти на місці)" : string.Join(", ", miss.Select(m => m.Key)))}");
         if (miss.Count == 0)
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
             var w = _watch ??= new GameWatchState(_gameStartedUtc);
             var now = DateTime.UtcNow;
             var mw = GameProcess.MainWindow(p);
-            var health = w.Update(new(now, Exited: false, Window: mw != IntPtr.Zero, Hung: mw != IntPtr.Zero && GameProcess.IsHung(p), CrashFile: CrashReporter.HasFreshCrashFile(_gameStartedUtc)));
+            var health = w.Update(new(now, Exited: false, HasWindow: mw != IntPtr.Zero, Hung: mw != IntPtr.Zero && GameProcess.IsHung(p), FreshCrashFile: CrashReporter.HasFreshCrashFile(_gameStartedUtc)));
             ApplyGameHealth(health, w.Elapsed(now));
         }
         catch (Exception ex) { Log.Write("сторож гри: " + ex.GetType().Name); }

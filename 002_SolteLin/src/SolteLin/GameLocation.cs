@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 
-namespace App.Launcher;
+namespace NG.Launcher;
 
 public static class GameLocation
 {

@@ -427,7 +427,7 @@ public static class DiscordPresence
     {
         try
         {
-            if (string.Equals(p.ProcessName, Path.GetFileNameWithoutExtension(GameExeAlias.Client),
+            if (string.Equals(p.ProcessName, Path.GetFileNameWithoutExtension(GameExeAlias.NgExeName),
                     StringComparison.OrdinalIgnoreCase))
                 return true;
             return GameProcess.IsFromInstall(p, installDir);

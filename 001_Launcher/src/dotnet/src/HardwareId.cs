@@ -1,9 +1,9 @@
-using System.Management;
+using System.Management; using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
 
-namespace TELRERIX.Launcher;
+namespace NG.Launcher;
 
 /// <summary>
 /// Hardware identity for presence/ban/multi-account control: SHA-256 over

@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 
-namespace TELRERIX.Launcher;
+namespace NG.Launcher;
 
 /// <summary>
 /// Резолвит хосты лаунчера в IPv4 в обход сбоев системного DNS: при неудаче

@@ -105,7 +105,7 @@ public partial class RolePlayView : UserControl
     {
         InitializeComponent();
         LoadArt();
-        var langs = Loc.Languages.Select(l => new LangItem(l.Code, l.Name)).ToList();
+        var langs = Loc.Languages.Select(l => new LangItem(l.Code, l.Label)).ToList();
         SetLang.ItemsSource = langs;
         SetLang.SelectedItem = langs.FirstOrDefault(l => l.Code == Loc.I.Language) ?? langs[^1];
         _s.GameLanguage = GameLang;

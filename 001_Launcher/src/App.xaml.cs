@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NG.Launcher;
+
+public partial class App : Application
+{
+}
