@@ -1,0 +1,40 @@
+// NgPortal: a plain stand-in of the NG servers — the NG portal, the NG download server and the
+// NG Bohemia (RP) backend — for tests and local runs, bound to 127.0.0.1. It is not those servers:
+// it serves a folder and keeps a small in-memory store, enough for the launcher's own code to run.
+//   dotnet run --project stubs/NgPortal -- <folder> --urls http://127.0.0.1:5077
+// then set NG_PORTAL=http://127.0.0.1:5077 for the launcher.
+
+namespace NgPortal;
+
+public static class Server
+{
+    /// <summary>Starts the stand-in on <paramref name="url"/> (port 0 = any free port), serving
+    /// <paramref name="root"/>; returns the running app (its address: <see cref="Address"/>).</summary>
+    public static WebApplication Start(string root, string url = "http://127.0.0.1:0")
+    {
+        var app = Build(root, []);
+        app.Urls.Add(url);
+        app.StartAsync().GetAwaiter().GetResult();
+        return app;
+    }
+
+    public static string Address(this WebApplication app) => app.Urls.First().TrimEnd('/');
+
+    static WebApplication Build(string root, string[] args)
+    {
+        var builder = WebApplication.CreateSlimBuilder(args);
+        builder.Logging.ClearProviders();
+        var app = builder.Build();
+        Directory.CreateDirectory(root);
+        // Each part of the stand-in maps its own endpoints.
+        return app;
+    }
+
+    public static void Main(string[] args)
+    {
+        var root = Path.GetFullPath(args.FirstOrDefault(a => !a.StartsWith("--")) ?? "portal-data");
+        var app = Build(root, args);
+        if (!args.Contains("--urls")) app.Urls.Add("http://127.0.0.1:5077");
+        app.Run();
+    }
+}
