@@ -6,13 +6,16 @@ namespace NG.Launcher;
 
 /// <summary>Клієнт порталу NG (Config.Portal): JSON з веб-налаштуваннями. Жоден метод не кидає
 /// винятків у код, що їх не ловить: null — портал недоступний.</summary>
-public static class Api
+public static partial class Api
 {
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     static readonly HttpClient Http = new(HostResolver.CreateHandler()) { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>Для великих файлів: без автоматичної розпаковки й без загального таймауту.</summary>
     public static HttpClient Download { get; } = new(HostResolver.CreateHandler()) { Timeout = Timeout.InfiniteTimeSpan };
+
+    /// <summary>Маніфест каналу (Config.Channel): dl&lt;канал&gt;/manifest.json; null — сервер роздачі недоступний.</summary>
+    public static Task<Shared.Manifest?> GetManifestAsync() => GetAsync<Shared.Manifest>($"/dl{Config.Channel}/manifest.json");
 
     static string Url(string path) => Config.Portal + path;
 

@@ -6,4 +6,14 @@ public static class Config
 {
     public static string Portal =>
         (Environment.GetEnvironmentVariable("NG_PORTAL") is { Length: > 0 } p ? p : "https://" + HostResolver.GameHost).TrimEnd('/');
+
+    /// <summary>Канал роздачі: файли гри лежать у &lt;портал&gt;/dl&lt;канал&gt;/ ("" — основний, "rc" тощо).</summary>
+    public static string Channel { get; set; } = "";
+
+    /// <summary>Адреса файлу каналу; кожен сегмент шляху екранується.</summary>
+    public static string DownloadUrl(string rel) => $"{Portal}/dl{Channel}/"
+        + string.Join('/', rel.Replace('\\', '/').Split('/').Select(Uri.EscapeDataString));
+
+    /// <summary>Discord-застосунок NG для статусу «у грі». Його ідентифікатора в коді немає — без нього статус вимкнено.</summary>
+    public static string? DiscordApplicationId { get; } = null;
 }
