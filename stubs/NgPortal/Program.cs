@@ -27,6 +27,8 @@ public static class Server
         var app = builder.Build();
         Directory.CreateDirectory(root);
         // Each part of the stand-in maps its own endpoints.
+        Portal.Map(app, root);
+        BohemiaSupport.Map(app, root);
         return app;
     }
 

@@ -33,4 +33,71 @@ public static class Api
         }
         catch (Exception ex) { Log.Write($"api {path}: {ex.GetType().Name}"); return null; }
     }
+
+    static readonly ApiResult Offline = new(false, "network", null);
+
+    /// <summary>hash — SHA-256 пароля (hex, малими): його вікно тримає як _hash, шле порталу з кожним
+    /// запитом і передає клієнту гри; сам пароль нікуди не йде.</summary>
+    public static string PasswordHash(string password) =>
+        Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(password)));
+
+    public static Task<ServerStatus?> GetStatusAsync() => GetAsync<ServerStatus>("/api/status");
+
+    public static async Task<List<NewsItem>> GetNewsAsync() => await GetAsync<List<NewsItem>>("/api/news") ?? [];
+
+    /// <summary>Вхід для гри game ("mmorpg"/"rp"): token, або error (bad_credentials, banned…) і reason
+    /// (hwid_limit, whitelist); "network" — портал недоступний.</summary>
+    public static async Task<ApiResult> LoginAsync(string? user, string? hash, string game) =>
+        await PostAsync<ApiResult>("/api/login", new { user, hash, game }) ?? Offline;
+
+    /// <summary>Реєстрація: на пошту йде 6-значний код; акаунт зʼявиться після ConfirmAsync.</summary>
+    public static async Task<ApiResult> RegisterAsync(string login, string email, string hash) =>
+        await PostAsync<ApiResult>("/api/register", new { login, email, hash }) ?? Offline;
+
+    public static async Task<ApiResult> ConfirmAsync(string login, string code) =>
+        await PostAsync<ApiResult>("/api/register/confirm", new { login, code }) ?? Offline;
+
+    public static async Task<ApiResult> ResendCodeAsync(string login) =>
+        await PostAsync<ApiResult>("/api/register/resend", new { login }) ?? Offline;
+
+    /// <summary>Код для нового пароля (login — логін або пошта); ChannelHint — куди він пішов.</summary>
+    public static async Task<ForgotResult> ForgotAsync(string login) =>
+        await PostAsync<ForgotResult>("/api/password/forgot", new { login }) ?? new(false, "network");
+
+    public static async Task<ApiResult> ResetAsync(string login, string code, string hash) =>
+        await PostAsync<ApiResult>("/api/password/reset", new { login, code, hash }) ?? Offline;
+
+    /// <summary>Повідомлення з Id більшим за sinceId; null — портал недоступний.</summary>
+    public static Task<NoticesMine?> NoticesMineAsync(string user, string hash, long sinceId) =>
+        PostAsync<NoticesMine>("/api/notices/mine", new { user, hash, sinceId });
+
+    /// <summary>Позначити прочитаним повідомлення id; 0 — усі.</summary>
+    public static Task NoticesReadAsync(string user, string hash, long id) =>
+        PostAsync<ApiResult>("/api/notices/read", new { user, hash, id });
+
+    public static Task<PresenceMine?> PresenceMineAsync(string user, string hash, string lang) =>
+        PostAsync<PresenceMine>("/api/presence/mine", new { user, hash, lang });
+
+    public static Task<SupportMine?> SupportMineAsync(string user, string hash) =>
+        PostAsync<SupportMine>("/api/support/mine", new { user, hash });
+
+    public static Task SupportReadAsync(string user, string hash, long ticketId) =>
+        PostAsync<ApiResult>("/api/support/read", new { user, hash, id = ticketId });
+
+    /// <summary>Скріни (JPEG) → їхні id для SupportSubmitAsync / SupportReplyAsync.</summary>
+    public static async Task<SupportUpload> SupportUploadAsync(string user, string hash, List<byte[]> jpegs) =>
+        await PostAsync<SupportUpload>("/api/support/upload", new { user, hash, jpegs }) ?? new(false, "network");
+
+    public static async Task<ApiResult> SupportReplyAsync(string user, string hash, long ticketId, string text, List<string>? fileIds) =>
+        await PostAsync<ApiResult>("/api/support/reply", new { user, hash, id = ticketId, text, files = fileIds }) ?? Offline;
+
+    /// <summary>Нове звернення; Id у відповіді — його номер.</summary>
+    public static async Task<ApiResult> SupportSubmitAsync(string user, string hash, string kind, string subject,
+        string message, string contact, SupportTech tech, List<string>? fileIds) =>
+        await PostAsync<ApiResult>("/api/support/new", new { user, hash, kind, subject, message, contact, tech, files = fileIds }) ?? Offline;
+
+    /// <summary>Звіт (сесія, збій, автопочинка, установка): без очікування, ніколи не падає.</summary>
+    public static Task ReportCrashAsync(object payload) => PostAsync<ApiResult>("/api/crash", payload);
+
+    public static Task ReportCrashAsync(CrashReport report) => ReportCrashAsync((object)report);
 }

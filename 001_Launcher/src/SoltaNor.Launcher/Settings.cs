@@ -24,6 +24,8 @@ public sealed class Settings
     public bool PrtScSaveFile { get; set; }
     public bool LimitFps { get; set; }
     public bool SkipIntro { get; set; } = true;
+    /// <summary>Random id of this install (not tied to hardware): the RP backend keys support tickets by it.</summary>
+    public string InstallId { get; set; } = "";
 
     static Settings Load()
     {
