@@ -28,6 +28,8 @@ public static class Server
         Directory.CreateDirectory(root);
         // Each part of the stand-in maps its own endpoints.
         Downloads.Map(app, root);
+        Portal.Map(app, root);
+        BohemiaSupport.Map(app, root);
         return app;
     }
 
