@@ -8,4 +8,8 @@ public static class Config
 {
     public static string Backend =>
         (Environment.GetEnvironmentVariable("NG_PORTAL") is { Length: > 0 } p ? p : "https://" + NG.Launcher.HostResolver.BohemiaHost).TrimEnd('/');
+
+    /// <summary>A mod file on the RP backend ("files/Mods/NGMP/….gz"), each segment escaped.</summary>
+    public static string DownloadUrl(string rel) =>
+        Backend + "/rp/" + string.Join('/', rel.Split('/').Select(Uri.EscapeDataString));
 }

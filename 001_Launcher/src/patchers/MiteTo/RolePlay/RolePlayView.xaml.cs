@@ -544,7 +544,7 @@ public partial class RolePlayView : UserControl
                     }
                     if (joinHost != srv) Log.Write($"server address: {srv} → {joinHost}");
                 }
-                try { ModConfig.WriteMultiplayer(game.Root, joinHost, null, _serverName, ngLogin, ngToken); }
+                try { ModConfig.WriteMultiplayer(game.Root, joinHost, _s.PlayerName, _serverName, ngLogin, ngToken); }
                 catch (Exception ex) { Log.Write($"mod config: not written ({ex.GetType().Name}: {ex.Message})"); }
             }
             if (running is null)

@@ -1,0 +1,8 @@
+namespace SoltaNor.Launcher;
+
+/// <summary>Values kept out of the repository: the Discord application id (empty turns presence off).</summary>
+public sealed class Secrets
+{
+    public static Secrets Local { get; } = new();
+    public string DiscordAppId { get; set; } = "";
+}

@@ -1,0 +1,62 @@
+using NG.Launcher.Tests;
+using NgPortal;
+using Xunit;
+
+namespace SoltaNor.Launcher.Tests;
+
+/// <summary>The mod Updater against the stand-in RP backend. Its state lives under Brand.LocalDir,
+/// keyed by the game folder, so every test uses a game folder of its own.</summary>
+public class RpModUpdaterTests
+{
+    static readonly IProgress<UpdateProgress> Quiet = new Progress<UpdateProgress>();
+
+    static void Put(string root, string rel, string text)
+    {
+        var p = ModPaths.Full(root, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(p)!);
+        File.WriteAllText(p, text);
+    }
+
+    static string Read(string root, string rel) => File.ReadAllText(ModPaths.Full(root, rel));
+
+    [Fact]
+    public async Task Installs_verifies_and_uninstalls_the_mod_from_the_backend()
+    {
+        _ = Portal.Url;
+        string mod = Path.Combine(Portal.Root, "rp", "mod"), game = Path.Combine(Path.GetTempPath(), "ng-rp-" + Guid.NewGuid().ToString("N"));
+        string id = Guid.NewGuid().ToString("N"), pak = "Mods/NGMP/mod.pak", xml = "Mods/NGMP/data/a b.xml", dll = "Bin/Win64MasterMasterSteamPGO/dinput8.dll";
+        Put(mod, pak, "pak " + id);
+        Put(mod, xml, "<x>" + id + "</x>");
+        Put(mod, dll, "loader " + id);
+        Bohemia.ModVersion = "v-" + id;
+        Bohemia.Remove = ["Mods/NGMP/old.pak"];
+        Put(game, dll, "foreign");
+        Put(game, "Mods/NGMP/old.pak", "old");
+
+        var u = new Updater(game);
+        var m = await Api.GetManifestAsync();
+        var plan = await u.CheckAsync(m, false, Quiet, default);
+        Assert.Equal(3, plan.Files.Count);
+        Assert.Equal(["Mods/NGMP/old.pak"], plan.Remove);
+        await u.ApplyAsync(m, plan, Quiet, default);
+        Assert.Equal("pak " + id, Read(game, pak));
+        Assert.Equal("<x>" + id + "</x>", Read(game, xml));
+        Assert.Equal("loader " + id, Read(game, dll));
+        Assert.False(File.Exists(ModPaths.Full(game, "Mods/NGMP/old.pak")));
+        Assert.Equal("v-" + id, u.InstalledModVersion);
+
+        // A changed file of the same size and time passes the quick check; the full SHA-256 finds it.
+        var p = ModPaths.Full(game, pak);
+        var at = File.GetLastWriteTimeUtc(p);
+        File.WriteAllText(p, "PAK " + id);
+        File.SetLastWriteTimeUtc(p, at);
+        Assert.True((await u.CheckAsync(m, false, Quiet, default)).IsEmpty);
+        Assert.Equal(pak, Assert.Single((await u.CheckAsync(m, true, Quiet, default)).Files).Path);
+
+        Assert.Equal(3, u.Uninstall());
+        Assert.Equal("foreign", Read(game, dll));
+        Assert.False(File.Exists(p));
+        Assert.False(u.AnyInstalled);
+        Directory.Delete(game, true);
+    }
+}
