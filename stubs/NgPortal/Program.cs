@@ -30,6 +30,7 @@ public static class Server
         Downloads.Map(app, root);
         Portal.Map(app, root);
         BohemiaSupport.Map(app, root);
+        Bohemia.Map(app, root);
         return app;
     }
 
