@@ -27,6 +27,7 @@ public static class Server
         var app = builder.Build();
         Directory.CreateDirectory(root);
         // Each part of the stand-in maps its own endpoints.
+        RpCrash.Map(app, root);
         return app;
     }
 
