@@ -31,6 +31,7 @@ public static class Server
         Portal.Map(app, root);
         BohemiaSupport.Map(app, root);
         Bohemia.Map(app, root);
+        RpCrash.Map(app, root);
         return app;
     }
 
