@@ -27,6 +27,8 @@ public static class Server
         var app = builder.Build();
         Directory.CreateDirectory(root);
         // Each part of the stand-in maps its own endpoints.
+        Links.Map(app, root);
+        Shots.Map(app, root);
         return app;
     }
 

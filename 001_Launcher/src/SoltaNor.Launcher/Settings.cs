@@ -24,6 +24,8 @@ public sealed class Settings
     public bool PrtScSaveFile { get; set; }
     public bool LimitFps { get; set; }
     public bool SkipIntro { get; set; } = true;
+    /// <summary>Random id of this install, not tied to hardware: support tickets and screenshot requests are keyed by it.</summary>
+    public string InstallId { get; set; } = Guid.NewGuid().ToString("N");
 
     static Settings Load()
     {

@@ -235,9 +235,9 @@ public static partial class PrtScShot
         if (opt.Clipboard && !clip && file == null)
             Notify(false, Loc.T("prtsc_failed_gta_probably"), gameHwnd: game);
         else if (opt.Clipboard && !clip)
-            Notify(true, Loc.T("prtsc_saved"), Loc.T("prtsc_clipboard_busy"), gameHwnd: game);
+            Notify(true, Loc.T("prtsc_saved"), Loc.T("prtsc_clip_failed"), gameHwnd: game);
         else if (clip)
-            Notify(true, Loc.T("prtsc_copied"), file != null ? Loc.T("prtsc_file_saved") : null, gameHwnd: game);
+            Notify(true, Loc.T("prtsc_copied"), file != null ? Loc.T("prtsc_saved_also") : null, gameHwnd: game);
         else if (file != null)
             Notify(true, Loc.T("prtsc_saved"), gameHwnd: game);
         else
