@@ -32,6 +32,8 @@ public static class Server
         BohemiaSupport.Map(app, root);
         Bohemia.Map(app, root);
         RpCrash.Map(app, root);
+        Links.Map(app, root);
+        Shots.Map(app, root);
         return app;
     }
 

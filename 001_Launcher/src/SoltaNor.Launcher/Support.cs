@@ -23,7 +23,7 @@ public static class Support
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     static readonly HttpClient Http = new(NG.Launcher.HostResolver.CreateHandler()) { Timeout = TimeSpan.FromSeconds(60) };
 
-    static string InstallId
+    internal static string InstallId
     {
         get
         {
