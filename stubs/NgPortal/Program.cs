@@ -39,8 +39,10 @@ public static class Server
 
     public static void Main(string[] args)
     {
-        var root = Path.GetFullPath(args.FirstOrDefault(a => !a.StartsWith("--")) ?? "portal-data");
-        var app = Build(root, args);
+        // The folder comes first; the rest (--urls …) goes to the web host.
+        var folder = args.Length > 0 && !args[0].StartsWith("--");
+        var root = Path.GetFullPath(folder ? args[0] : "portal-data");
+        var app = Build(root, folder ? args[1..] : args);
         if (!args.Contains("--urls")) app.Urls.Add("http://127.0.0.1:5077");
         app.Run();
     }

@@ -6,7 +6,7 @@ namespace NG.Launcher;
 
 /// <summary>Клієнт порталу NG (Config.Portal): JSON з веб-налаштуваннями. Жоден метод не кидає
 /// винятків у код, що їх не ловить: null — портал недоступний.</summary>
-public static partial class Api
+public static class Api
 {
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     static readonly HttpClient Http = new(HostResolver.CreateHandler()) { Timeout = TimeSpan.FromSeconds(20) };

@@ -40,5 +40,6 @@ public static class ServerParams
     public static string? GameLocaleForced => string.IsNullOrWhiteSpace(_s.GameLocale) ? null : _s.GameLocale;
 
     /// <summary>Слот мови клієнта (як у MainWindow.GameLocales): заданий сервером або за мовою лаунчера.</summary>
-    public static string GameLocale(Settings s) => GameLocaleForced ?? (s.Language == "en" ? "en_us" : "ukr");
+    public static string GameLocale(Settings s) =>
+        GameLocaleForced ?? MainWindow.GameLocales[s.Language switch { "en" => 1, "ru" => 2, _ => 0 }].Item1;
 }
