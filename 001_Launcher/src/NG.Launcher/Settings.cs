@@ -25,6 +25,12 @@ public sealed class Settings
     public bool SysMonitor { get; set; } = true;
     public string? WindowMode { get; set; }
     public string? WindowResolution { get; set; }
+    /// <summary>Вхід: «запам'ятати мене», «спільний комп'ютер» (нічого не зберігати й не входити самому),
+    /// збережений логін і хеш пароля для входу на старті.</summary>
+    public bool RememberMe { get; set; } = true;
+    public bool SharedPc { get; set; }
+    public string? SavedUser { get; set; }
+    public string? SavedHash { get; set; }
 
     static Settings Load()
     {

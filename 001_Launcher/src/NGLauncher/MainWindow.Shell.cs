@@ -71,11 +71,11 @@ public partial class MainWindow
         RemoteShots.OnShotNotice = ShowShotBanner;
         RemoteShots.Start(() => _s.AllowSupportScreenshots);
         StartPresencePolling();
+        InitAccount();
 
         Loaded += async (_, _) =>
         {
             _statusTimer.Start();
-            _ = CheckGameAsync(fromStart: true);
             _ = SoltaNor.Launcher.CrashReporter.FlushPendingAsync();
             ApplyStatus(await Api.GetStatusAsync());
         };
@@ -121,6 +121,7 @@ public partial class MainWindow
             }
             if (m is null) Log.Write("перевірка гри: маніфест недоступний — перевіряю за попереднім");
             _manifest = m ?? _manifest;
+            if (m is not null) Radio.Configure(m.Radio);
             await CheckFilesAsync(new Updater(_s.InstallDir), _fileCheckMode is FileCheckMode.Manual or FileCheckMode.AfterCrash, gen, CheckProgress);
         }
         catch (Exception ex)
@@ -245,7 +246,7 @@ public partial class MainWindow
             if (_stagedLauncher is null)
             {
                 ShowUpdateBanner(Loc.T("st_launcher_update"), false);
-                _stagedLauncher = await SelfUpdate.DownloadAsync(m, null, CancellationToken.None);
+                _stagedLauncher = await SelfUpdate.DownloadAsync(m, new Progress<int>(p => ShowUpdateBanner(Loc.F("upd_downloading", v, p), false)), CancellationToken.None);
                 Log.Write($"самооновлення: {v} завантажено");
             }
             if (_state is GameState.Checking or GameState.Busy or GameState.Running)
@@ -253,8 +254,9 @@ public partial class MainWindow
                 ShowUpdateBanner(Loc.F("upd_waiting", v), false);
                 return;
             }
-            ShowUpdateBanner(Loc.F(Elevation.IsElevated ? "upd_installing" : "upd_uac_note", v), false);
-            if (await SelfUpdate.InstallAsync(_stagedLauncher, false, null) == SelfUpdate.Outcome.Restarting)
+            ShowUpdateBanner(Loc.F("upd_installing", v), false);
+            // тека лаунчера закрита на запис: UAC — лише після натискання «Оновити», спершу пояснення
+            if (await SelfUpdate.InstallAsync(_stagedLauncher, userClicked, () => MessageBox.Show(this, Loc.F("upd_uac_note", v), "NG WORLD")) == SelfUpdate.Outcome.Restarting)
             {
                 Log.Write($"самооновлення: {v} встановлено — перезапуск");
                 ArmForcedExit();
