@@ -7,23 +7,8 @@ public static class Log
 {
     public static string FilePath { get; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NG", "launcher.log");
-    private static readonly object Sync = new();
 
-    public static void Write(string message)
-    {
-        try
-        {
-            lock (Sync)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                var info = new FileInfo(FilePath);
-                if (info.Exists && info.Length > 1_000_000)
-                    File.Move(FilePath, FilePath + ".1", overwrite: true);
-                File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
-            }
-        }
-        catch { }
-    }
+    public static void Write(string message) => SoltaNor.Launcher.Log.Append(FilePath, message);
 
     public static string Tail(int lines) => string.Join(Environment.NewLine, Lines().TakeLast(lines));
 
@@ -33,7 +18,7 @@ public static class Log
 
     private static string[] Lines()
     {
-        try { lock (Sync) return File.Exists(FilePath) ? File.ReadAllLines(FilePath) : []; }
+        try { lock (SoltaNor.Launcher.Log.Sync) return File.Exists(FilePath) ? File.ReadAllLines(FilePath) : []; }
         catch { return []; }
     }
 }

@@ -7,19 +7,22 @@ namespace SoltaNor.Launcher;
 public static class Log
 {
     public static string FilePath { get; } = Path.Combine(Brand.RoamingDir, "launcher.log");
-    private static readonly object Sync = new();
+    internal static readonly object Sync = new();
 
-    public static void Write(string message)
+    public static void Write(string message) => Append(FilePath, message);
+
+    /// Appends a line to a log file (the old one moves to .1 past 1 MB); NG's log writes through it too.
+    internal static void Append(string file, string message)
     {
         try
         {
             lock (Sync)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                var info = new FileInfo(FilePath);
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                var info = new FileInfo(file);
                 if (info.Exists && info.Length > 1_000_000)
-                    File.Move(FilePath, FilePath + ".1", overwrite: true);
-                File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
+                    File.Move(file, file + ".1", overwrite: true);
+                File.AppendAllText(file, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
             }
         }
         catch
