@@ -4,7 +4,7 @@ namespace NG.Launcher;
 /// тож їх несе кожен звіт (Log.Tail), навіть якщо лаунчер упаде наступної миті.</summary>
 public static class StartupTrace
 {
-    public static string Version { get; } = typeof(StartupTrace).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+    public static string Version => SoltaNor.Launcher.StartupInfo.Version;
 
     public static void Step(string step, string detail) => Log.Write($"слід: {step} — {detail}");
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -230,9 +229,7 @@ public partial class AccountLinksPanel : UserControl
 
     static void Open(string? url)
     {
-        if (string.IsNullOrEmpty(url)) return;
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
-        catch (Exception ex) { Log.Write("прив'язки: посилання не відкрито — " + ex.GetType().Name); }
+        if (!string.IsNullOrEmpty(url)) MainWindow.OpenUrl(url);
     }
 }
 

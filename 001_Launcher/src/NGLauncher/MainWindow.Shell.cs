@@ -322,7 +322,7 @@ public partial class MainWindow
         SupStatus.Foreground = (Brush)FindResource(ok ? "Accent" : "Danger");
     }
 
-    private static void OpenUrl(string url)
+    internal static void OpenUrl(string url)
     {
         try { Process.Start(new ProcessStartInfo(HostResolver.BrowserUrl(url)) { UseShellExecute = true })?.Dispose(); }
         catch (Exception ex) { Log.Write("посилання: " + ex.GetType().Name); }

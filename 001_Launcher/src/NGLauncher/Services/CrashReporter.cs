@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Text;
 
 namespace NG.Launcher;
@@ -55,7 +54,7 @@ public static class CrashReporter
             kind = "crash",
             user = crashUser,
             auth = new { session.User, session.Hash },
-            version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3),
+            version = StartupTrace.Version,
             code = hex,
             gameLocale,
             sessionSec = (long)(endedUtc - startedUtc).TotalSeconds,
