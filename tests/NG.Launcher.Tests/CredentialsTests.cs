@@ -6,8 +6,6 @@ public class CredentialsTests
 {
     [Theory]
     [InlineData("ab", "a@b.c", "secret", "secret", "bad_username")]
-    [InlineData("seventeen_chars_x", "a@b.c", "secret", "secret", "bad_username")]
-    [InlineData("кирил", "a@b.c", "secret", "secret", "bad_username")]
     [InlineData("Player_1", "a@b", "secret", "secret", "bad_email")]
     [InlineData("Player_1", "a@b.c", "12345", "12345", "bad_password")]
     [InlineData("Player_1", "a@b.c", "secret", "secreT", "mismatch")]

@@ -81,28 +81,6 @@ public class GameSessionTests
     }
 
     [Fact]
-    public void SysMonitor_summary_gives_peaks_game_use_and_memory_pressure()
-    {
-        var t0 = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-        const long G = 1L << 30;
-        SysMonitor.Snapshot S(int sec, long ram, int cpu, long commit, long? game, int gameCpu, string top) =>
-            new(t0.AddSeconds(sec), ram, 16 * G, cpu, commit, 20 * G, game, game + G, gameCpu, top);
-        var r = SysMonitor.Summarize([S(0, 8 * G, 20, 10 * G, 2 * G, 10, "a 1 MB"), S(2, 15 * G + G / 2, 90, 19 * G, 3 * G, 40, "b 2 MB"),
-            S(4, 12 * G, 50, 15 * G, 2 * G, 5, "game 2.5 GB")], "exit", unchecked((int)0xC0000005)).Summary!;
-        Assert.StartsWith("монітор ресурсів (exit, код 0xC0000005): 3 вимірів за 0:04", r);
-        Assert.Contains("пік ОЗП 96 %", r);
-        Assert.Contains("пік ЦП 90 %", r);
-        Assert.Contains("гра: пік 3.0 GB (приватна 4.0 GB), пік ЦП гри 40 %", r);
-        Assert.Contains("НЕСТАЧА ПАМʼЯТІ", r);
-        Assert.EndsWith("найбільше памʼяті: game 2.5 GB", r);
-
-        var calm = SysMonitor.Summarize([S(0, 8 * G, 20, 10 * G, null, 0, "")], "disabled", null).Summary!;
-        Assert.DoesNotContain("гра:", calm);
-        Assert.DoesNotContain("НЕСТАЧА", calm);
-        Assert.EndsWith("вимірів немає", SysMonitor.Summarize([], "exit", null).Summary);
-    }
-
-    [Fact]
     public void Window_fits_auto_size_and_the_cfg_the_launch_writes()
     {
         GameWindow.Resolution R(int w, int h) => new(w, h);

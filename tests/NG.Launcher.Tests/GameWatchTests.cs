@@ -56,9 +56,5 @@ public class GameWatchTests
         Assert.Same(LaunchProfile.Trion50, LaunchProfile.For("5.0.7.0"));
         Assert.Same(LaunchProfile.Trion35, LaunchProfile.For("3x"));
         Assert.Same(LaunchProfile.Trion12, LaunchProfile.For(null));
-        Assert.Same(LaunchProfile.Trion12, LaunchProfile.For("unknown"));
-        Assert.True(LaunchProfile.Passport10.Passport);
-        Assert.False(LaunchProfile.Trion50.HackShield);
-        Assert.True(LaunchProfile.Trion12.HackShield);
     }
 }

@@ -19,7 +19,7 @@ public class ScreenshotTests
     public async Task Remote_shot_request_is_answered_only_with_consent()
     {
         _ = Portal.Url;
-        var id = Shots.Request(SoltaNor.Launcher.Settings.Current.InstallId);
+        var id = Shots.Request(Support.InstallId);
         Assert.False(await RemoteShots.PollAsync(() => false));
         Assert.Null(Shots.AnswerOf(id));
 
