@@ -59,4 +59,25 @@ public class RpModUpdaterTests
         Assert.False(u.AnyInstalled);
         Directory.Delete(game, true);
     }
+
+    // The Updater backs up the player's own file at a mod path and puts it back on Uninstall:
+    // that file makes no install an update, before or after.
+    [Fact]
+    public async Task A_players_own_file_at_a_mod_path_leaves_the_install_fresh_before_and_after_uninstall()
+    {
+        _ = Portal.Url;
+        string mod = Path.Combine(Portal.Root, "rp", "mod"), game = Path.Combine(Path.GetTempPath(), "ng-rp-" + Guid.NewGuid().ToString("N"));
+        string dll = "Bin/Win64MasterMasterSteamPGO/dinput8.dll";
+        Put(mod, dll, "loader " + Guid.NewGuid().ToString("N"));
+        Put(game, dll, "own");
+
+        var u = new Updater(game);
+        var m = await Api.GetManifestAsync();
+        var plan = await u.CheckAsync(m, false, Quiet, default);
+        Assert.True(plan.FreshInstall);
+        await u.ApplyAsync(m, plan, Quiet, default);
+        u.Uninstall();
+        Assert.True((await u.CheckAsync(m, false, Quiet, default)).FreshInstall);
+        Directory.Delete(game, true);
+    }
 }

@@ -137,7 +137,7 @@ public class Updater(string gameRoot)
         if (fullVerify) state.Files.Clear(); // we still keep the installed set
 
         var files = m.Files.Where(f => Accept(f.Path)).ToList();
-        plan.FreshInstall = !files.Any(f => File.Exists(ModPaths.Full(gameRoot, f.Path)));
+        plan.FreshInstall = !files.Any(f => state.Installed.Contains(ModPaths.Normalize(f.Path)));
         for (int i = 0; i < files.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
