@@ -662,6 +662,10 @@ public partial class RolePlayView : UserControl
         string? hint = null;
         if (_game is { IsComplete: true } && !File.Exists(GameLanguage.TextPak(_game.Root, GameLang)))
             hint = Loc.F("lang_pak_missing", Path.GetFileName(GameLanguage.TextPak(_game.Root, GameLang)));
+        // Steam downloads the text pack of the language it has the game under: when that is another one, say where to change it.
+        if (hint is not null && GameLanguage.SteamLanguage(_game!.Root) is { } steam &&
+            !steam.Equals(GameLanguage.CVarValue(GameLang), StringComparison.OrdinalIgnoreCase))
+            hint = Loc.F("steam_lang_hint", SteamLanguageName(steam), SteamLanguageName(GameLanguage.CVarValue(GameLang)));
         foreach (TextBlock label in new[] { LangHintText, SetGameLangHint })
         {
             label.Text = hint ?? "";
@@ -1075,6 +1079,8 @@ public partial class RolePlayView : UserControl
         SupSendText.Text = Loc.T(_supBusy ? "sup_sending" : "sup_send");
         if (_myTickets is not null) RenderMyTickets(_myTickets);
     }
+
+    private void SupAttachShots_Click(object sender, RoutedEventArgs e) => _supShotsTouched = true;
 
     private void SupMessage_TextChanged(object sender, TextChangedEventArgs e)
     {
