@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -113,6 +114,22 @@ public partial class MainWindow
             }
             catch (Exception ex) { Log.Write("перевірка гри: маніфест " + ex.GetType().Name); }
             if (gen != _checkGen) return;
+            if (m?.RedirectChannel is { Length: > 0 } rc && rc != Config.Channel)
+            {
+                // сервер переїхав на інший канал (10.0): новий клієнт — у Game10 поруч зі старою грою
+                Log.Write($"канал: /dl{Config.Channel} → /dl{rc}");
+                Config.Channel = rc;
+                if (!_redirectNoticeShown) { _redirectNoticeShown = true; MessageBox.Show(this, Loc.T("redirect_10"), "NG WORLD"); }
+                var g10 = Path.Combine(Path.GetDirectoryName(_s.InstallDir)!, "Game10");
+                if (!string.Equals(_s.InstallDir, g10, StringComparison.OrdinalIgnoreCase))
+                {
+                    Log.Write("папка гри: " + _s.InstallDir + " → " + g10);
+                    _s.InstallDir = SetDir.Text = g10;
+                    _s.Save();
+                }
+                m = await Api.GetManifestAsync();
+                if (gen != _checkGen) return;
+            }
             if (m is null && (noInternetIsFatal || _manifest is null))
             {
                 SetState(GameState.Offline, "st_offline");
