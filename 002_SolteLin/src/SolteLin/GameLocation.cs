@@ -213,16 +213,7 @@ public static class GameLocation
         catch { return null; }
     }
 
-    static string? InstallLocationSafe()
-    {
-        try
-        {
-            using var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MiteTo");
-            return (string?)rk?.GetValue("InstallLocation");
-        }
-        catch { return null; }
-    }
+    static string? InstallLocationSafe() => Installation.InstallLocation();
 
     static string AppDataNg => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NG");
     // InstallLocation і шлях із файлу задачі ведуть до папки встановлення, гра — у її підкаталозі Game
