@@ -72,6 +72,7 @@ public class Loc : System.ComponentModel.INotifyPropertyChanged
         ["err_bad_credentials"] = ["Невірний логін або пароль", "Неверный логин или пароль", "Wrong login or password"],
         ["err_hwid_limit"] = ["З цього комп'ютера вже грає інший акаунт NG. Грати кількома акаунтами з одного комп'ютера можна лише з дозволу адміністрації — напишіть у підтримку: Telegram @example_helpdesk (вкажіть свій логін).", "С этого компьютера уже играет другой аккаунт NG. Играть несколькими аккаунтами с одного компьютера можно только с разрешения администрации — напишите в поддержку: Telegram @example_helpdesk (укажите свой логин).", "Another NG account already plays from this computer. Playing several accounts from one computer is allowed only with the administration's permission — contact support: Telegram @example_helpdesk (include your login)."],
         ["err_banned"] = ["Акаунт заблоковано", "Аккаунт заблокирован", "Account is banned"],
+        ["err_whitelist"] = ["Для цього акаунта вхід у NG MMORPG поки закритий", "Для этого аккаунта вход в NG MMORPG пока закрыт", "NG MMORPG is not open for this account yet"],
         ["access_title"] = ["Вхід у гру зараз закритий", "Вход в игру сейчас закрыт", "Game access is currently closed"],
         ["access_account"] = ["Акаунт: {0}", "Аккаунт: {0}", "Account: {0}"],
         ["access_switch"] = ["Увійти іншим акаунтом", "Войти другим аккаунтом", "Sign in with another account"],
