@@ -81,7 +81,7 @@ public partial class MainWindow
         await SignInAsync(LoginUser.Text.Trim(), Api.PasswordHash(LoginPass.Password),
             LoginRemember.IsChecked == true, LoginShared.IsChecked == true);
 
-    /// <summary>Вхід: акаунт, token для гри, повідомлення й звернення, RP, прив'язки; перший вхід — перевірка гри.
+    /// <summary>Вхід: акаунт, token для гри, повідомлення й звернення, RP, прив'язки; перший вхід — перевірка гри й звіт установки.
     /// Закритий доступ (whitelist) — теж вхід, але з карткою «Вхід у гру зараз закритий».</summary>
     private async Task SignInAsync(string user, string hash, bool remember, bool shared)
     {
@@ -103,7 +103,7 @@ public partial class MainWindow
         _rpView?.RefreshAccountName();
         LinksPanel.SetAccount(_user, _hash);
         StartTicketPolling();
-        if (_checkGen == 0) _ = CheckGameAsync(fromStart: true);
+        if (_checkGen == 0) { _ = CheckGameAsync(fromStart: true); _ = Task.Run(() => InstallReport.Send(_user)); }
     }
 
     /// <summary>«Вийти з акаунта» і «Увійти іншим акаунтом»: усе, що дав вхід, — назад; збережений вхід забуто.</summary>
