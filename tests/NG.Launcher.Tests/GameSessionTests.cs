@@ -137,3 +137,19 @@ public class GameSessionTests
         Assert.Equal(3, early.ExitCode);
     }
 }
+
+/// <summary>ServerParams is static and UpdaterTests set it too (Updater.CheckAsync applies each manifest): same collection.</summary>
+[Collection(nameof(Config.Channel))]
+public class ClientConfigFolderTests
+{
+    [Fact]
+    public void The_window_mode_lands_in_the_Documents_folder_the_manifest_names()
+    {
+        var d = new GameWindow.Display(new(1920, 1080), [new(1920, 1080)], new(1920, 1040));
+        ServerParams.ApplyFrom(new NG.Shared.Manifest { Server = new() { DocumentsFolder = "ArcheAge10" } });
+        try { ClientConfig.Write(ClientConfig.CfgPath, "borderless", "", d); }
+        finally { ServerParams.ApplyFrom(new NG.Shared.Manifest()); }
+        var cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ArcheAge10", "system.cfg");
+        Assert.Equal("1", SystemCfg.Parse(File.ReadAllLines(cfg)).Get("r_fullscreenwindow"));
+    }
+}

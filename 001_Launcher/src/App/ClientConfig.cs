@@ -2,11 +2,11 @@ using System.IO;
 
 namespace NG.Launcher;
 
-/// <summary>Власний конфіг клієнта (Documents\ArcheAge\system.cfg): лаунчер пише в нього режим вікна
+/// <summary>Власний конфіг клієнта (Documents\ArcheAge\system.cfg; теку задає маніфест): лаунчер пише в нього режим вікна
 /// й роздільність перед запуском; «game» лишає його як є.</summary>
 public static class ClientConfig
 {
-    public static string CfgPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ArcheAge", "system.cfg");
+    public static string CfgPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ServerParams.DocumentsFolder, "system.cfg");
 
     public static bool HasGameConfig() => File.Exists(CfgPath);
 

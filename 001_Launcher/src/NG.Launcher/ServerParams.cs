@@ -25,6 +25,9 @@ public static class ServerParams
         string.IsNullOrWhiteSpace(_s.LaunchExe) || string.IsNullOrEmpty(installDir) ? null
             : Path.Combine(Path.GetDirectoryName(GameExePath(installDir))!, Path.GetFileName(_s.LaunchExe));
 
+    /// <summary>Тека гри в Documents (system.cfg); сервер її не задав — ArcheAge.</summary>
+    public static string DocumentsFolder => string.IsNullOrWhiteSpace(_s.DocumentsFolder) ? "ArcheAge" : _s.DocumentsFolder;
+
     public static string LoginHost => _s.LoginHost ?? "";
     public static int LoginPort => _s.LoginPort;
 
