@@ -20,9 +20,7 @@ public static class SelfUpdate
     public static string FallbackExe => Path.Combine(Dir, Installation.ExeName);
 
     public static Task<bool> IsNeededAsync(Manifest m) =>
-        Task.FromResult(m.Launcher is { Version.Length: > 0 } l && Parse(l.Version) > Parse(StartupTrace.Version));
-
-    private static Version Parse(string s) => Version.TryParse(s.Split('+')[0], out var v) ? v : new Version(0, 0);
+        Task.FromResult(m.Launcher is { Version.Length: > 0 } l && MainWindow.ParseVersion(l.Version) > MainWindow.ParseVersion(StartupTrace.Version));
 
     /// <summary>Завантажує exe нової версії в %LOCALAPPDATA%\NG\update і звіряє Size та Sha256; progress — відсотки.</summary>
     public static async Task<string> DownloadAsync(Manifest m, IProgress<int>? progress, CancellationToken ct)
