@@ -83,21 +83,15 @@ public partial class SetupWindow : Window
     void Finish_Click(object sender, RoutedEventArgs e) => Close();
 }
 
-/// <summary>Лаунчер — його збірка лежить поруч із setup: усе з теки setup, крім самого setup (NG.Setup.*).</summary>
+/// <summary>Лаунчер — один файл MiteTo.exe (self-contained single-file збірка), що лежить поруч із setup; решта теки не береться.</summary>
 public static class LauncherFiles
 {
     /// <returns>Скільки байтів скопійовано.</returns>
     public static long Copy(string from, string to)
     {
-        long bytes = 0;
-        foreach (var f in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
-        {
-            if (Path.GetFileName(f).StartsWith("NG.Setup.", StringComparison.OrdinalIgnoreCase)) continue;
-            var dst = Path.Combine(to, Path.GetRelativePath(from, f));
-            Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
-            File.Copy(f, dst, true);
-            bytes += new FileInfo(f).Length;
-        }
-        return bytes;
+        var src = Path.Combine(from, Installation.ExeName);
+        Directory.CreateDirectory(to);
+        File.Copy(src, Path.Combine(to, Installation.ExeName), true);
+        return new FileInfo(src).Length;
     }
 }
