@@ -171,7 +171,7 @@ public static partial class GameCapture
     {
         minimized = false;
         var pids = new HashSet<uint>();
-        foreach (var p in Process.GetProcessesByName(ProcessName)) { pids.Add((uint)p.Id); p.Dispose(); }
+        foreach (var p in Process.GetProcessesByName(ProcessName).Concat(NG.Launcher.GameExeAlias.FindRunning())) { pids.Add((uint)p.Id); p.Dispose(); }
         if (pids.Count == 0) return nint.Zero;
         nint best = nint.Zero, bestMin = nint.Zero;
         long bestArea = 0, bestMinArea = 0;

@@ -82,7 +82,7 @@ public static partial class PrtScShot
                 _game.Dispose();
                 _game = null;
             }
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName(GameCapture.ProcessName))
+            foreach (var p in System.Diagnostics.Process.GetProcessesByName(GameCapture.ProcessName).Concat(NG.Launcher.GameExeAlias.FindRunning()))
                 if (_game == null) _game = p; else p.Dispose();
             return _game != null;
         }
@@ -251,7 +251,7 @@ public static partial class PrtScShot
             GetWindowThreadProcessId(hwnd, out var pid);
             if (pid == 0) return false;
             using var p = System.Diagnostics.Process.GetProcessById((int)pid);
-            return string.Equals(p.ProcessName, GameCapture.ProcessName, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(p.ProcessName, GameCapture.ProcessName, StringComparison.OrdinalIgnoreCase) || NG.Launcher.GameExeAlias.IsGameProcessName(p.ProcessName);
         }
         catch { return false; }
     }
