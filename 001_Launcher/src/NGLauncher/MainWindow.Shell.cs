@@ -67,9 +67,7 @@ public partial class MainWindow
             ApplyStatus(await Api.GetStatusAsync());
         };
         Loc.I.PropertyChanged += (_, _) => RefreshTexts();
-        PrtScShot.Start(() => new PrtScShot.Options(_s.PrtScClipboard, _s.PrtScSaveFile), () => false);
-        RemoteShots.OnShotNotice = ShowShotBanner;
-        RemoteShots.Start(() => _s.AllowSupportScreenshots);
+        StartShots();
         StartPresencePolling();
         InitAccount();
 
@@ -80,6 +78,14 @@ public partial class MainWindow
             ApplyStatus(await Api.GetStatusAsync());
         };
         Closing += Window_Closing;
+    }
+
+    /// <summary>PrtSc і знімки на запит підтримки — за налаштуваннями й банером АА: при старті й щоразу, як АА знову на екрані.</summary>
+    private void StartShots()
+    {
+        PrtScShot.Start(() => new PrtScShot.Options(_s.PrtScClipboard, _s.PrtScSaveFile), () => false);
+        RemoteShots.OnShotNotice = ShowShotBanner;
+        RemoteShots.Start(() => _s.AllowSupportScreenshots);
     }
 
     // ── старт гри / перевірка ───────────────────────────────────────
@@ -353,11 +359,13 @@ public partial class MainWindow
                 RolePlayView.AccountTokenProvider = RpTokenAsync;
                 RpHost.Children.Insert(0, _rpView = new RolePlayView());
             }
+            else _rpView.StartShots();   // знімки знову за налаштуваннями й банером RP
             SoltaNor.Launcher.Loc.I.SetLanguage(Loc.I.Language);   // мова RP іде за лаунчером
             RolePlayView.AccountName = _user ?? "";
             _rpView.RefreshAccountName();
             _rpView.ResetToHome();
         }
+        else StartShots();
         RpHost.Visibility = rp ? Visibility.Visible : Visibility.Collapsed;
         AaScreen.Visibility = rp ? Visibility.Collapsed : Visibility.Visible;
         Log.Write("гра: " + (rp ? "NG Bohemia" : "NG MMORPG"));

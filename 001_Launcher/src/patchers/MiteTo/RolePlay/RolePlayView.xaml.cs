@@ -143,6 +143,13 @@ public partial class RolePlayView : UserControl
             RefreshStatusAsync();
             await StartupAsync();
         };
+        StartShots();
+    }
+
+    /// <summary>PrtSc shots and support screenshots follow this page's settings and banner; the host calls it
+    /// again each time the page comes back into view.</summary>
+    public void StartShots()
+    {
         PrtScShot.Start(() => new PrtScShot.Options(_s.PrtScClipboard, _s.PrtScSaveFile), () => false);
         RemoteShots.OnShotNotice = ShowShotBanner;
         RemoteShots.Start(() => _s.AllowSupportScreenshots);
