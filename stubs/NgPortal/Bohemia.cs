@@ -1,7 +1,8 @@
 // Stand-in of the NG Bohemia (RP) backend: the mod's manifest and its files (gzip, with Range),
 // news and server status — not the real backend. The mod is the folder <root>/rp/mod, laid out as
 // in the game folder (Mods/NGMP/..., Bin/...); the manifest's hashes and the .gz files are made from
-// it. Version, removals, server, news and status are the values set here (tests set them).
+// it. Version, removals and server are the values set here (tests set them); news and status are the files
+// <root>/rp/news.json and <root>/rp/status.json when they exist, else no news and online.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -10,15 +11,10 @@ namespace NgPortal;
 
 public static class Bohemia
 {
-    public record News(string Title, string Text, string Image, string Url, string Date);
-
     public static string ModVersion { get; set; } = "dev";
     public static List<string> Remove { get; set; } = [];
     public static string ServerName { get; set; } = "Realm RP";
     public static string ServerAddress { get; set; } = "127.0.0.1:27020";
-    public static List<News> NewsList { get; set; } = [];
-    public static bool? Online { get; set; } = true;
-    public static int? Players { get; set; }
 
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
@@ -33,8 +29,8 @@ public static class Bohemia
         }, Json));
         app.MapGet("/rp/files/{**path}", (string path) => Path.Combine(files, path) is var p && File.Exists(p)
             ? Results.File(p, "application/gzip", enableRangeProcessing: true) : Results.NotFound());
-        app.MapGet("/rp/news", () => Results.Json(NewsList, Json));
-        app.MapGet("/rp/status", () => Results.Json(new { Online, Players }, Json));
+        app.MapGet("/rp/news", () => Server.FileOr(Path.Combine(root, "rp", "news.json"), Results.Json(Array.Empty<object>())));
+        app.MapGet("/rp/status", () => Server.FileOr(Path.Combine(root, "rp", "status.json"), Results.Json(new { online = true, players = (int?)null })));
     }
 
     /// <summary>Every file of the mod folder with its size and SHA-256; its .gz is (re)made when older.</summary>

@@ -1,7 +1,7 @@
 // Stand-in of the NG portal's account links (AccountLinksPanel, Api.Links*/Unlink*): Telegram and Discord per
-// game ("aa"/"rp"), one phone per account. Its own small in-memory store keyed by user name; any non-empty
-// user + hash is taken as signed in. The Telegram bot, the Discord bot and the SMS gateway are not here: a test
-// plays the bot with TelegramStart and reads the sent codes with CodeFor.
+// game ("aa"/"rp"), one phone per account. Its own small in-memory store keyed by the account's login; user + hash
+// are checked through Portal.Auth. The Telegram bot, the Discord bot and the SMS gateway are not here: a test
+// plays the bot with TelegramStart and reads the sent codes with CodeFor; a person reads them on the console.
 using System.Text.RegularExpressions;
 
 namespace NgPortal;
@@ -60,10 +60,10 @@ public static class Links
 
     static IResult Handle(string op, Req r)
     {
-        if (string.IsNullOrEmpty(r.User) || string.IsNullOrEmpty(r.Hash)) return Fail("auth");
+        if (Portal.Auth(r.User, r.Hash) is not { } acc) return Fail("bad_credentials");
         lock (Sync)
         {
-            if (!Store.TryGetValue(r.User, out var a)) Store[r.User] = a = new();
+            if (!Store.TryGetValue(acc.Login, out var a)) Store[acc.Login] = a = new();
             bool badGame = !Games.Contains(r.Game);
             switch (op)
             {
@@ -73,6 +73,7 @@ public static class Links
                     if (badGame) return Fail("bad_game");
                     a.TgToken = Guid.NewGuid().ToString("N");
                     a.TgGame = r.Game;
+                    Portal.Sent($"Telegram bot (link {r.Game})", acc.Login, "start token " + a.TgToken);
                     return Results.Json(new { ok = true, error = "", url = "https://t.me/ng_world_example_bot?start=" + a.TgToken });
                 case "discord":
                     if (badGame) return Fail("bad_game");
@@ -80,6 +81,7 @@ public static class Links
                     if (Store.Values.Any(o => o != a && o.Discord.TryGetValue(r.Game!, out var l) && l.Name.Equals(r.Name, StringComparison.OrdinalIgnoreCase)))
                         return Fail("discord_taken");
                     (a.DcGame, a.DcName, a.DcCode) = (r.Game, r.Name!.ToLowerInvariant(), Random.Shared.Next(100000, 1000000).ToString());
+                    Portal.Sent($"Discord DM (link {r.Game})", $"{a.DcName} [{acc.Login}]", a.DcCode);
                     return Results.Json(new { ok = true, error = "", mode = "code" });
                 case "discord/confirm":
                     if (a.DcCode == null || a.DcGame != r.Game) return Fail("code_expired");
@@ -92,6 +94,7 @@ public static class Links
                     if (!(r.Phone ?? "").TrimStart().StartsWith('+') || digits.Length is < 10 or > 15) return Fail("phone_invalid");
                     if (Store.Values.Any(o => o != a && o.Phone?.Number == digits)) return Fail("phone_taken");
                     (a.PhNumber, a.PhCode) = (digits, Random.Shared.Next(100000, 1000000).ToString());
+                    Portal.Sent("SMS (link phone)", $"+{digits} [{acc.Login}]", a.PhCode);
                     return Results.Json(new { ok = true, error = "", masked = Mask(digits) });
                 case "phone/confirm":
                     if (a.PhCode == null) return Fail("code_expired");

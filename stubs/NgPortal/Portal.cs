@@ -2,7 +2,8 @@
 // password reset, server status, news, notices, Discord presence, support tickets with screenshots and
 // staff replies, crash reports — over an in-memory store. JSON is web-default (camelCase). Every call
 // for an account carries { user, hash } (hash = SHA-256 hex of the password, as the launcher sends it).
-// The static members marked "test hook" stand in for what a person or the mail would do.
+// The static members marked "test hook" stand in for what a person or the mail would do; a code the
+// stand-in "sends" is also printed on its console (Sent), for a person running it by hand.
 
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -75,6 +76,9 @@ public static class Portal
         lock (Sync) return (Signups.GetValueOrDefault(login) ?? Find(login)?.Pending)?.Value;
     }
 
+    /// <summary>What the mail, the SMS gateway or a bot would carry to a person: one console line.</summary>
+    public static void Sent(string channel, string to, string code) => Console.WriteLine($"{channel} to {to}: {code}");
+
     /// <summary>Test hook: block or unblock the account's sign-in (hwid_limit / whitelist, message optional).</summary>
     public static void Deny(string login, string? reason, string? message = null)
     {
@@ -109,9 +113,8 @@ public static class Portal
 
     public static void Map(WebApplication app, string root)
     {
-        app.MapGet("/api/status", () => new { name = "NG MMORPG", online = true, players = 0 });
-        app.MapGet("/api/news", () => File.Exists(Path.Combine(root, "news.json"))
-            ? Results.File(Path.Combine(root, "news.json"), "application/json") : Results.Json(Array.Empty<object>()));
+        app.MapGet("/api/status", () => Server.FileOr(Path.Combine(root, "status.json"), Results.Json(new { name = "NG MMORPG", online = true, players = 0 })));
+        app.MapGet("/api/news", () => Server.FileOr(Path.Combine(root, "news.json"), Results.Json(Array.Empty<object>())));
 
         void Post(string path, Func<Req, HttpRequest, object> handle) =>
             app.MapPost(path, (Req r, HttpRequest http) => { lock (Sync) return Results.Json(handle(r, http)); });
@@ -127,7 +130,7 @@ public static class Portal
             if (r.Email?.Contains('@') != true) return Fail("bad_email");
             if (r.Hash is not { Length: 64 }) return Fail("bad_password");
             if (Find(login) != null || Find(r.Email) != null) return Fail("user_exists");
-            Signups[login] = new(new Account { Login = login, Email = r.Email, Hash = r.Hash });
+            Sent("e-mail (sign-up)", r.Email, (Signups[login] = new(new Account { Login = login, Email = r.Email, Hash = r.Hash })).Value);
             return new { ok = true, email = r.Email };
         });
         Post("/api/register/confirm", (r, _) =>
@@ -142,7 +145,7 @@ public static class Portal
         Post("/api/register/resend", (r, _) =>
         {
             if (Signups.GetValueOrDefault(r.Login ?? "") is not { } c) return Fail("no_pending");
-            Signups[r.Login!] = new(c.Acc);
+            Sent("e-mail (sign-up)", c.Acc.Email, (Signups[r.Login!] = new(c.Acc)).Value);
             return new { ok = true, email = c.Acc.Email };
         });
 
@@ -151,7 +154,7 @@ public static class Portal
         {
             if (string.IsNullOrWhiteSpace(r.Login)) return Fail("bad_request");
             if (Find(r.Login) is not { } a) return Ok;     // no hint whether it exists
-            a.Pending = new(a);
+            Sent("e-mail (new password)", a.Email, (a.Pending = new(a)).Value);
             var at = a.Email.IndexOf('@');
             return new { ok = true, channel = "email", channelHint = a.Email[..1] + "***" + a.Email[at..], expiresIn = 900 };
         });
@@ -177,8 +180,9 @@ public static class Portal
             return Ok;
         });
 
-        // presence: the stand-in has no game server, so no character is ever in game
-        Post("/api/presence/mine", (r, _) => Auth(r.User, r.Hash) == null ? BadCredentials : new { ok = true, active = false });
+        // presence: the stand-in has no game server; <root>/presence/<login>.json, when there, is what it would say
+        app.MapPost("/api/presence/mine", (Req r) => Auth(r.User, r.Hash) is not { } a ? Results.Json(BadCredentials)
+            : Server.FileOr(Path.Combine(root, "presence", a.Login + ".json"), Results.Json(new { ok = true, active = false })));
 
         Post("/api/support/upload", (r, _) =>
         {

@@ -20,10 +20,15 @@ public static class Server
 
     public static string Address(this WebApplication app) => app.Urls.First().TrimEnd('/');
 
+    /// <summary>The JSON file <paramref name="path"/> of the folder when it exists, else <paramref name="otherwise"/>.</summary>
+    public static IResult FileOr(string path, IResult otherwise) => File.Exists(path) ? Results.File(path, "application/json") : otherwise;
+
     static WebApplication Build(string root, string[] args)
     {
         var builder = WebApplication.CreateSlimBuilder(args);
         builder.Logging.ClearProviders();
+        // a crash report carries a dump of up to 32 MiB and a ticket's upload up to 10 × 8 MiB shots, as base64 in JSON
+        builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 128L << 20);
         var app = builder.Build();
         Directory.CreateDirectory(root);
         // Each part of the stand-in maps its own endpoints.

@@ -9,7 +9,7 @@ public class PortalClientTests
 {
     static string NewLogin(string tag) => tag + Guid.NewGuid().ToString("N")[..10];
 
-    static async Task<(string User, string Hash)> Account(string tag)
+    internal static async Task<(string User, string Hash)> Account(string tag)
     {
         _ = Portal.Url;
         var login = NewLogin(tag);
