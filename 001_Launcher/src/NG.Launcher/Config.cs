@@ -14,6 +14,6 @@ public static class Config
     public static string DownloadUrl(string rel) => $"{Portal}/dl{Channel}/"
         + string.Join('/', rel.Replace('\\', '/').Split('/').Select(Uri.EscapeDataString));
 
-    /// <summary>Discord-застосунок NG для статусу «у грі». Його ідентифікатора в коді немає — без нього статус вимкнено.</summary>
-    public static string? DiscordApplicationId { get; } = null;
+    /// <summary>Discord-застосунок NG для статусу «у грі». Його ідентифікатора в коді немає: він з NG_DISCORD_APP — без нього статус вимкнено.</summary>
+    public static string? DiscordApplicationId => Environment.GetEnvironmentVariable("NG_DISCORD_APP");
 }
