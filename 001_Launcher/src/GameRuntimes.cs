@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 
@@ -211,8 +212,46 @@ public static class GameRuntimes
 
     private static bool SignedByMicrosoft(string file)
     {
-        try { return X509Certificate.CreateFromSignedFile(file).Subject.Contains("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase); }
+        try { return TrustedSignature(file) && X509Certificate.CreateFromSignedFile(file).Subject.Contains("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase); }
         catch { return false; }
+    }
+
+    // WinVerifyTrust (Authenticode): підпис відповідає вмісту файлу, а сертифікат веде до довіреного кореня Windows
+    private static bool TrustedSignature(string file)
+    {
+        var info = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), Path = file };
+        IntPtr pInfo = Marshal.AllocHGlobal(info.Size);
+        try
+        {
+            Marshal.StructureToPtr(info, pInfo, false);
+            var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2 /* WTD_UI_NONE */, UnionChoice = 1 /* WTD_CHOICE_FILE */, File = pInfo };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        finally { Marshal.DestroyStructure<WinTrustFileInfo>(pInfo); Marshal.FreeHGlobal(pInfo); }
+    }
+
+    [DllImport("wintrust.dll")] private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        [MarshalAs(UnmanagedType.LPWStr)] public string Path;
+        public IntPtr Handle, KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData, SipClientData;
+        public int UiChoice, RevocationChecks, UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData, UrlReference;
+        public int ProvFlags, UiContext;
+        public IntPtr SignatureSettings;
     }
 
     private static async Task<int> RunAsync(string file, string[] args, CancellationToken ct)

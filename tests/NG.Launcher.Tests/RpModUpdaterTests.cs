@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using NG.Launcher.Tests;
 using Bohemia = NgPortal.Bohemia;
 using Xunit;
@@ -78,6 +80,49 @@ public class RpModUpdaterTests
         await u.ApplyAsync(m, plan, Quiet, default);
         u.Uninstall();
         Assert.True((await u.CheckAsync(m, false, Quiet, default)).FreshInstall);
+        Directory.Delete(game, true);
+    }
+
+    // The backup of the player's own file fails (a folder stands where the copy goes): the apply stops, the file stays.
+    [Fact]
+    public async Task A_failed_backup_stops_the_apply_before_the_players_file_is_overwritten()
+    {
+        _ = Portal.Url;
+        string mod = Path.Combine(Portal.Root, "rp", "mod"), game = Path.Combine(Path.GetTempPath(), "ng-rp-" + Guid.NewGuid().ToString("N"));
+        string dll = "Bin/Win64MasterMasterSteamPGO/dinput8.dll";
+        Put(mod, dll, "loader " + Guid.NewGuid().ToString("N"));
+        Put(game, dll, "own");
+        var key = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(game).ToLowerInvariant())))[..16];
+        var backup = Path.Combine(Brand.LocalDir, "backup", key);
+        Directory.CreateDirectory(ModPaths.Full(backup, dll));
+
+        var u = new Updater(game);
+        var m = await Api.GetManifestAsync();
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(async () => await u.ApplyAsync(m, await u.CheckAsync(m, false, Quiet, default), Quiet, default));
+        Assert.Equal("own", Read(game, dll));
+        Directory.Delete(game, true);
+        Directory.Delete(backup, true);
+    }
+
+    // A download of the right length whose content is not gzip fails the apply once; the next apply downloads it anew.
+    [Fact]
+    public async Task A_corrupt_download_is_dropped_so_the_next_apply_fetches_it_again()
+    {
+        _ = Portal.Url;
+        string mod = Path.Combine(Portal.Root, "rp", "mod"), game = Path.Combine(Path.GetTempPath(), "ng-rp-" + Guid.NewGuid().ToString("N"));
+        string xml = "Mods/NGMP/data/a b.xml", text = "<x>" + Guid.NewGuid().ToString("N") + "</x>";
+        Put(mod, xml, text);
+        var u = new Updater(game);
+        var m = await Api.GetManifestAsync();
+        var f = m.Files.Single(f => ModPaths.Normalize(f.Path) == xml);
+        var tmp = Path.Combine(Brand.LocalDir, "tmp", Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(xml + "|" + f.Sha256)))[..32] + ".gz");
+        Directory.CreateDirectory(Path.GetDirectoryName(tmp)!);
+        File.WriteAllBytes(tmp, new byte[f.GzSize]);
+
+        await Assert.ThrowsAsync<InvalidDataException>(async () => await u.ApplyAsync(m, await u.CheckAsync(m, false, Quiet, default), Quiet, default));
+        Assert.False(File.Exists(ModPaths.Full(game, xml) + ".ObroLintmp"));
+        await u.ApplyAsync(m, await u.CheckAsync(m, false, Quiet, default), Quiet, default);
+        Assert.Equal(text, Read(game, xml));
         Directory.Delete(game, true);
     }
 }

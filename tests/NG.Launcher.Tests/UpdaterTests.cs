@@ -105,7 +105,7 @@ public sealed class UpdaterTests : IDisposable
         // so only a Range request for the rest gives the right file
         var gzPath = Path.Combine(_dl, "files/bin32/archeage.exe.gz");
         var gz = File.ReadAllBytes(gzPath);
-        var tmp = Game(".ng/tmp/" + Sha(Bytes("bin32/archeage.exe"))[..32] + ".gz");
+        var tmp = Game(".ng/tmp/" + Sha(Bytes("bin32/archeage.exe|" + Sha(exe)))[..32] + ".gz");
         Directory.CreateDirectory(Path.GetDirectoryName(tmp)!);
         File.WriteAllBytes(tmp, gz[..2000]);
         Array.Clear(gz, 0, 2000);
@@ -120,6 +120,43 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal(exe, File.ReadAllBytes(Game("bin32/archeage.exe")));
         Assert.Equal("hello", File.ReadAllText(Game("game/read me.txt")));
         Assert.True((await Check(m)).IsEmpty);
+    }
+
+    // the first run is cancelled midway through the exe; by the next run the exe has new content of the same size
+    [Fact]
+    public async Task A_partial_download_is_not_resumed_once_the_file_has_new_content()
+    {
+        var m = await Publish(new Manifest { Files = [Serve("bin32/archeage.exe", RandomNumberGenerator.GetBytes(4 << 20))] });
+        var plan = await Check(m);
+        using var cut = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new Updater(_dir).ApplyAsync(m, plan, new CancelOnFirstBytes(cut), cut.Token));
+        Assert.NotEmpty(Directory.GetFiles(Game(".ng/tmp"), "*.gz"));
+
+        var exe = RandomNumberGenerator.GetBytes(4 << 20);
+        m = await Publish(new Manifest { Files = [Serve("bin32/archeage.exe", exe)] });
+        await Apply(m, await Check(m));
+        Assert.Equal(exe, File.ReadAllBytes(Game("bin32/archeage.exe")));
+    }
+
+    sealed class CancelOnFirstBytes(CancellationTokenSource cts) : IProgress<UpdateProgress>
+    {
+        public void Report(UpdateProgress p) { if (p.Fraction > 0) cts.Cancel(); }
+    }
+
+    // a .gz of the right length that is not gzip: the run fails, the next one downloads it anew
+    [Fact]
+    public async Task A_corrupt_download_is_dropped_so_the_next_run_fetches_it_again()
+    {
+        var exe = Bytes("exe");
+        var m = await Publish(new Manifest { Files = [Serve("bin32/archeage.exe", exe)] });
+        var tmp = Game(".ng/tmp/" + Sha(Bytes("bin32/archeage.exe|" + Sha(exe)))[..32] + ".gz");
+        Directory.CreateDirectory(Path.GetDirectoryName(tmp)!);
+        File.WriteAllBytes(tmp, new byte[m.Files[0].GzSize]);
+
+        await Assert.ThrowsAsync<InvalidDataException>(async () => await Apply(m, await Check(m)));
+        Assert.False(File.Exists(Game("bin32/archeage.exe.ngtmp")));
+        await Apply(m, await Check(m));
+        Assert.Equal("exe", File.ReadAllText(Game("bin32/archeage.exe")));
     }
 
     [Fact]

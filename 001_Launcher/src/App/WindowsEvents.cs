@@ -19,7 +19,7 @@ public static class WindowsEvents
             try
             {
                 using var reader = new EventLogReader(new EventLogQuery(log, PathType.LogName, q));
-                while (reader.ReadEvent() is { } rec && count < max)
+                while (count < max && reader.ReadEvent() is { } rec)
                 {
                     using (rec)
                     {

@@ -66,7 +66,7 @@ public static class Installation
                 {
                     if (File.Exists(newLnk)) File.Delete(old);   // one already exists — just drop the old one
                     else File.Move(old, newLnk);
-                    if (curTarget != null && File.Exists(newLnk)) CreateShortcut(newLnk, curTarget, ShortcutName);
+                    if (curTarget != null && LauncherTarget(newLnk) != null) CreateShortcut(newLnk, curTarget, ShortcutName);
                     log?.Invoke($"ярлик: {old} → {Path.GetFileName(newLnk)}");
                 }
                 catch (Exception e) { log?.Invoke($"ярлик: {old} — {e.GetType().Name}"); }
@@ -355,6 +355,7 @@ public static class Installation
 
         TryDelete(DesktopLink);
         TryDelete(StartMenuLink);
+        foreach (var lnk in AllShortcuts().Where(p => LauncherTarget(p) is not null).ToList()) TryDelete(lnk); // the user's own and legacy ones
         try
         {
             // only our own group folder, and only once it's empty

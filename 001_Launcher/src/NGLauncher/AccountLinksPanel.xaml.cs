@@ -204,7 +204,7 @@ public partial class AccountLinksPanel : UserControl
             {
                 await Task.Delay(3000, cts.Token);
                 var r = await Api.LinksMineAsync(_user!, _hash!);
-                if (cts.IsCancellationRequested) return;
+                cts.Token.ThrowIfCancellationRequested();
                 if (r is { Ok: true }) _links = r;
                 if (linked()) { await DoneAsync(doneKey); return; }
             }

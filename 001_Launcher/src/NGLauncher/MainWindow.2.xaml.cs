@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         ("ukr", "Українська"),
         ("en_us", "English"),
         ("ru", "Русский"),
-        ("de", "English"),
+        ("de", "Deutsch"),
     };
 
     internal static System.Version ParseVersion(string s)

@@ -343,7 +343,7 @@ public class Updater(string gameRoot)
             state.BackedUp.Add(rel);
             Log.Write($"mod: backed up existing {rel} → {bak}");
         }
-        catch (Exception ex) { Log.Write($"mod: backup of {rel} failed: {ex.GetType().Name}"); }
+        catch (Exception ex) { Log.Write($"mod: backup of {rel} failed: {ex.GetType().Name}"); throw; }
     }
 
     public int Uninstall()
@@ -466,16 +466,26 @@ public class Updater(string gameRoot)
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         var tmpTarget = target + ".ObroLintmp";
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using (var src = new GZipStream(File.OpenRead(gzFile), CompressionMode.Decompress))
-        await using (var dst = new FileStream(tmpTarget, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
+        try
         {
-            var buf = new byte[1 << 20];
-            int n;
-            while ((n = await src.ReadAsync(buf, ct)) > 0)
+            await using (var src = new GZipStream(File.OpenRead(gzFile), CompressionMode.Decompress))
+            await using (var dst = new FileStream(tmpTarget, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
             {
-                hash.AppendData(buf, 0, n);
-                await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                var buf = new byte[1 << 20];
+                int n;
+                while ((n = await src.ReadAsync(buf, ct)) > 0)
+                {
+                    hash.AppendData(buf, 0, n);
+                    await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                }
             }
+        }
+        catch (InvalidDataException)
+        {
+            // a corrupt .gz does not decompress: drop it too, so the next apply downloads it again
+            File.Delete(tmpTarget);
+            File.Delete(gzFile);
+            throw;
         }
         if (!string.Equals(Convert.ToHexStringLower(hash.GetHashAndReset()), sha256, StringComparison.OrdinalIgnoreCase))
         {

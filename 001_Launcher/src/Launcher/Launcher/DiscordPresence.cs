@@ -23,7 +23,7 @@ public static class DiscordPresence {
                     try {
                         if(!File.Exists(@$"\\.\pipe\discord-ipc-{i}")) continue;   // nevytvářet chybu když není
                         var pipe = new NamedPipeClientStream(".", $"discord-ipc-{i}", PipeDirection.InOut, PipeOptions.Asynchronous);
-                        pipe.Connect(800);
+                        try { pipe.Connect(800); } catch { pipe.Dispose(); throw; }
                         _pipe = pipe;
                         break;
                     } catch { /* tento slot ne, zkusit další */ }

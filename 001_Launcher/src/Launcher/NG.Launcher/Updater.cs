@@ -291,14 +291,15 @@ public class Updater
         Directory.CreateDirectory(TmpDir);
         try
         {
-            // .pgz, які не потрібні поточному плану, — залишки попередніх оновлень: прибираємо
+            // .pgz і .gz, які не потрібні поточному плану, — залишки попередніх оновлень: прибираємо
             var keep = plan.PakPatches.Select(p => TmpNameFor(p.Name + "|" + p.Md5, ".pgz"))
+                .Concat(plan.Files.Select(f => TmpNameFor(f.Path + "|" + f.Sha256, ".gz")))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var path in Directory.EnumerateFiles(TmpDir, "*.pgz"))
+            foreach (var path in Directory.EnumerateFiles(TmpDir, "*.pgz").Concat(Directory.EnumerateFiles(TmpDir, "*.gz")))
                 if (!keep.Contains(Path.GetFileName(path)))
                     File.Delete(path);
         }
-        catch (Exception ex) { Log.Write($"tmp: прибирання .pgz — {ex.GetType().Name}"); }
+        catch (Exception ex) { Log.Write($"tmp: прибирання .pgz/.gz — {ex.GetType().Name}"); }
         var state = LoadState();
         long total = Math.Max(1, plan.DownloadBytes), done = 0;
         var speed = new SpeedMeter();
@@ -380,8 +381,8 @@ public class Updater
             token.ThrowIfCancellationRequested();
             var last = 0L;
             var full = InstallPath(f.Path);
-            // частково завантажений файл докачується з того ж tmp
-            var tmpName = TmpNameFor(f.Path, ".gz");
+            // частково завантажений файл докачується з того ж tmp, поки його вміст (SHA-256) той самий
+            var tmpName = TmpNameFor(f.Path + "|" + f.Sha256, ".gz");
             var fromCdn = false;
 
             // спершу CDN за хешем; якщо він не віддав — із сервера роздачі
@@ -624,7 +625,7 @@ public class Updater
                 .ContinueWith(t =>
                 {
                     if (t.IsCompletedSuccessfully) src.Complete();
-                    else src.Fail(t.Exception?.GetBaseException() ?? new IOException("download"));
+                    else src.Fail(t.Exception?.GetBaseException() ?? (ct.IsCancellationRequested ? new OperationCanceledException(ct) : new IOException("download")));
                 }, TaskContinuationOptions.ExecuteSynchronously);
         }
 
@@ -891,17 +892,27 @@ public class Updater
         var tmpTarget = target + ".ngtmp";
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
-        await using (var src = new GZipStream(File.OpenRead(gzFile), CompressionMode.Decompress))
-        await using (var dst = new FileStream(tmpTarget, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20,
-                         FileOptions.Asynchronous))
+        try
         {
-            var buf = new byte[1 << 20];
-            int n;
-            while ((n = await src.ReadAsync(buf, ct)) > 0)
+            await using (var src = new GZipStream(File.OpenRead(gzFile), CompressionMode.Decompress))
+            await using (var dst = new FileStream(tmpTarget, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20,
+                             FileOptions.Asynchronous))
             {
-                hash.AppendData(buf, 0, n);
-                await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                var buf = new byte[1 << 20];
+                int n;
+                while ((n = await src.ReadAsync(buf, ct)) > 0)
+                {
+                    hash.AppendData(buf, 0, n);
+                    await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                }
             }
+        }
+        catch (InvalidDataException)
+        {
+            // пошкоджений .gz не розпаковується: видаляємо і його, щоб наступний запуск завантажив заново
+            File.Delete(tmpTarget);
+            File.Delete(gzFile);
+            throw;
         }
 
         var got = Convert.ToHexStringLower(hash.GetHashAndReset());

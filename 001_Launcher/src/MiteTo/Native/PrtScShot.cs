@@ -62,10 +62,10 @@ public static partial class PrtScShot
         try
         {
             var opt = _options();
-            bool want = (opt.Clipboard || opt.SaveFile) && GameRunning();
             lock (Sync)
             {
                 if (_stopped) return;
+                bool want = (opt.Clipboard || opt.SaveFile) && GameRunning();
                 if (want) StartHook(); else StopHook();
             }
         }
@@ -356,7 +356,7 @@ public static partial class PrtScShot
     {
         if (ok) Shutter.Play();
         bool muted = false;
-        try { muted = _quietToast() || (SHQueryUserNotificationState(out var state) == 0 && state == 3 /* QUNS_PRESENTATION_MODE */); }
+        try { muted = _quietToast() || (SHQueryUserNotificationState(out var state) == 0 && state == 4 /* QUNS_PRESENTATION_MODE */); }
         catch { }
         if (muted) return; // тихо — без тосту; звук камери вже програно
         // Тост прив'язується до кута клієнтської області гри.

@@ -65,7 +65,6 @@ public static class DiscordPresence
         {
             _gamePid = gamePid;
             _startedUtc = startedUtc ?? DateTime.UtcNow;
-            _detail = null;
             _clearOnStop = true;
             _active = true;
             _generation++;
@@ -168,7 +167,7 @@ public static class DiscordPresence
                 pipe.Connect(800);
                 break;
             }
-            catch { }
+            catch { pipe?.Dispose(); pipe = null; }
         }
         if (pipe is not { IsConnected: true })
         {
@@ -353,13 +352,10 @@ public static class DiscordPresence
                     }
                     Thread.Sleep(2000);   // подію зупинки не створено — лише чекаємо виходу з гри
                 }
-                _clearOnStop = !stopped;
+                _clearOnStop = !stopped;   // гра закрилась: прибрати активність
                 _active = false;
-                if (!stopped) // гра закрилась: прибрати активність
-                {
-                    var pipe = _pipe;
-                    if (pipe is { IsConnected: true }) TrySend(1, ClearPayload(gamePid));
-                }
+                Wake.Set();   // кадр очищення шле і pipe звільняє сам фоновий цикл — не паралельно з ним
+                SpinWait.SpinUntil(() => _pipe is null, TimeSpan.FromSeconds(5));
                 Cleanup();
                 Log.Write("Discord: фоновий режим завершено (" + (stopped ? "активність забрав лаунчер" : "гра закрилась") + ")");
             }

@@ -103,12 +103,16 @@ public static class HardwareId
             var sys = Path.GetPathRoot(Environment.SystemDirectory)!.TrimEnd('\\');
             using var ld = new ManagementObjectSearcher(
                 $"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{sys}'}} WHERE AssocClass=Win32_LogicalDiskToPartition");
-            foreach (var part in ld.Get())
+            using var parts = ld.Get();
+            foreach (var part in parts)
+            using (part)
             {
                 using var dd = new ManagementObjectSearcher(
                     $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{part["DeviceID"]}'}} " +
                     $"WHERE AssocClass=Win32_DiskDriveToDiskPartition");
-                foreach (var disk in dd.Get())
+                using var disks = dd.Get();
+                foreach (var disk in disks)
+                using (disk)
                 {
                     var s = disk["SerialNumber"]?.ToString();
                     if (!string.IsNullOrEmpty(s)) return s;

@@ -224,7 +224,7 @@ public partial class RolePlayView : UserControl
             if (await Task.WhenAny(find, Task.Delay(TimeSpan.FromSeconds(20))) != find)
             {
                 Log.Write("game detection: timed out after 20 s");
-                SetState(GameState.Retry, "st_check_stuck");
+                if (gen == _checkGen) SetState(GameState.Retry, "st_check_stuck");
                 return;
             }
             if (gen != _checkGen) return;
