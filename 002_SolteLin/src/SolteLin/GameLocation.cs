@@ -44,7 +44,7 @@ public static class GameLocation
     {
         try
         {
-            dir = Path.GetFullPath(dir.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar);
+            dir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir.Trim().Trim('"')));
             if (HasGame(dir)) return dir;
             var sub = Path.Combine(dir, "Game");
             if (HasGame(sub)) return sub;
@@ -66,7 +66,7 @@ public static class GameLocation
     {
         if (!HasGame(dir)) return;
         string full;
-        try { full = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar); }
+        try { full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir)); }
         catch { return; }
         try
         {
@@ -366,7 +366,7 @@ public static class GameLocation
     static bool PathEquals(string? a, string b)
     {
         if (string.IsNullOrWhiteSpace(a)) return false;
-        try { return string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar), b, StringComparison.OrdinalIgnoreCase); }
+        try { return string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)), b, StringComparison.OrdinalIgnoreCase); }
         catch { return false; }
     }
 

@@ -42,10 +42,12 @@ public partial class SetupWindow : Window
     {
         var root = Path.GetPathRoot(_dir)!;
         var a = _archive;
-        long free = new DriveInfo(root).AvailableFreeSpace, need = a is null ? 0 : a.Size + a.UnpackedSize;
-        DiskFree.Text = string.Format(T["disk_free"], root.TrimEnd('\\'), Gb(free));
+        long? free = null; // мережева тека (\\server\share): DriveInfo її не бере, вільне місце невідоме
+        try { free = new DriveInfo(root).AvailableFreeSpace; } catch (ArgumentException) { }
+        long need = a is null ? 0 : a.Size + a.UnpackedSize;
+        Line(DiskFree, free is null ? null : string.Format(T["disk_free"], root.TrimEnd('\\'), Gb(free.Value)));
         Line(DiskNeed, a is null ? null : string.Format(T["disk_need"], Gb(a.Size), Gb(a.UnpackedSize), Gb(need)));
-        Line(DiskLow, need > free ? string.Format(T["disk_low"], Gb(need - free)) : null);
+        Line(DiskLow, need > free ? string.Format(T["disk_low"], Gb(need - free.Value)) : null);
     }
 
     async void Install_Click(object sender, RoutedEventArgs e)
