@@ -234,10 +234,10 @@ public static class GameLocation
     static IEnumerable<string> ShortcutPaths()
     {
         var dirs = new List<string>();
-        AddFolder(Environment.SpecialFolder.CommonDesktopDirectory, ref dirs);
-        AddFolder(Environment.SpecialFolder.DesktopDirectory, ref dirs);
-        AddFolder(Environment.SpecialFolder.CommonPrograms, ref dirs);
-        AddFolder(Environment.SpecialFolder.Programs, ref dirs);
+        AddFolder(Environment.SpecialFolder.CommonDesktopDirectory, dirs);
+        AddFolder(Environment.SpecialFolder.DesktopDirectory, dirs);
+        AddFolder(Environment.SpecialFolder.CommonPrograms, dirs);
+        AddFolder(Environment.SpecialFolder.Programs, dirs);
         foreach (var d in dirs)
             foreach (var name in new[]
             {
@@ -373,7 +373,7 @@ public static class GameLocation
     public static string GameExeRelative { get; set; } = "bin32/archeage.exe";
     public static bool RequirePak { get; set; } = true;
 
-    static void AddFolder(Environment.SpecialFolder f, ref List<string> a)
+    static void AddFolder(Environment.SpecialFolder f, List<string> a)
     {
         try { var p = Environment.GetFolderPath(f); if (!string.IsNullOrEmpty(p)) a.Add(p); } catch { }
     }
