@@ -391,7 +391,7 @@ public class Updater
                 try
                 {
                     var cdnRel = $"{m.FilesBase.TrimEnd('/')}/{f.Sha256}.gz";
-                    var tmp = await DownloadAsync(cdnRel, tmpName, f.GzSize, ContinueWith, token, maxFailures: 2);
+                    var tmp = await DownloadAsync(cdnRel, tmpName, f.GzSize, ReportProgress, token, maxFailures: 2);
                     await UnpackAndVerifyAsync(tmp, full, f.Sha256, token);
                     File.Delete(tmp);
                     fromCdn = true;
@@ -400,13 +400,13 @@ public class Updater
                 {
                     Log.Write($"{f.Path}: CDN не віддав ({e.GetType().Name}) — качаю з сервера роздачі");
                     try { File.Delete(Path.Combine(TmpDir, tmpName)); } catch { }
-                    ContinueWith(0); // прогрес цього файлу починається з нуля
+                    ReportProgress(0); // прогрес цього файлу починається з нуля
                 }
             }
             if (!fromCdn)
             {
                 var url = $"files/{f.Path}.gz";
-                var gz = await DownloadAsync(url, tmpName, f.GzSize, ContinueWith, token);
+                var gz = await DownloadAsync(url, tmpName, f.GzSize, ReportProgress, token);
                 await UnpackAndVerifyAsync(gz, full, f.Sha256, token);
                 File.Delete(gz);
             }
@@ -425,7 +425,7 @@ public class Updater
             Interlocked.Add(ref done, f.GzSize - Interlocked.Exchange(ref last, f.GzSize));
             ReportTotal();
 
-            void ContinueWith(long cur)
+            void ReportProgress(long cur)
             {
                 Interlocked.Add(ref done, cur - Interlocked.Exchange(ref last, cur));
                 ReportTotal(false);
@@ -928,8 +928,8 @@ public class Updater
     public static async Task<bool> SelfUpdateAsync(Manifest m)
     {
         if (!await SelfUpdate.IsNeededAsync(m)) return false;
-        var msix = await SelfUpdate.DownloadAsync(m, null, CancellationToken.None);
-        var outcome = await SelfUpdate.InstallAsync(msix, false, null);
+        var exe = await SelfUpdate.DownloadAsync(m, null, CancellationToken.None);
+        var outcome = await SelfUpdate.InstallAsync(exe, false, null);
         if (outcome == SelfUpdate.Outcome.Restarting) return true;
         return false;
     }
