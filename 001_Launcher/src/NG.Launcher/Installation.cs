@@ -52,8 +52,8 @@ public static class Installation
         var desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (!string.IsNullOrEmpty(desk) && Directory.Exists(desk)) dirs.Add(desk);               // the user's own desktop
         // the user's own Start Menu\NG folder
-        var ut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "NG");
-        if (Directory.Exists(ut)) dirs.Add(ut);
+        var userStartMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "NG");
+        if (Directory.Exists(userStartMenu)) dirs.Add(userStartMenu);
 
         foreach (var dir in dirs)
         {
@@ -134,8 +134,8 @@ public static class Installation
         {
             dynamic sh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
             string target = sh.CreateShortcut(lnk).TargetPath;
-            bool name = Path.GetFileName(target).StartsWith("MiteTo", StringComparison.OrdinalIgnoreCase);
-            return name && target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && IsOurLauncherExe(target) ? target : null;
+            bool nameMatches = Path.GetFileName(target).StartsWith("MiteTo", StringComparison.OrdinalIgnoreCase);
+            return nameMatches && target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && IsOurLauncherExe(target) ? target : null;
         }
         catch { return null; }
     }
