@@ -9,7 +9,7 @@ namespace NG.Launcher;
 
 /// <summary>
 /// Runtime-и самої гри. ArcheAge (CryEngine) лінкується
-/// до RUNTIME2005/RUNTIME2008 SxS-збірок (vc80.crt / vc90.crt) і
+/// до SxS-збірок VC++ 2005/2008 (vc80.crt / vc90.crt) і
 /// d3dx9_43.dll з June-2010 DirectX. Якщо цих компонентів немає,
 /// .exe падає ще до WinMain з STATUS_DLL_NOT_FOUND (c0000135).
 /// </summary>
@@ -20,7 +20,7 @@ public static class GameRuntimes
     private const string Vc2008X64 = "https://download.microsoft.com/download/5/D/8/5D8C65CB-C849-4025-8E95-C3966CAFD8AE/vcredist_x64.exe";
     private const string Vc2008X86 = "https://download.microsoft.com/download/5/D/8/5D8C65CB-C849-4025-8E95-C3966CAFD8AE/vcredist_x86.exe";
     // DirectX Runtime June 2010: d3dx9_43.dll сидить не в окремому
-    // dll-файлі, а в CAB всередині цього самообрама
+    // dll-файлі, а в CAB всередині цього саморозпакувального архіву
     private const string DirectXJun2010 = "https://download.microsoft.com/download/8/4/A/84A35BF1-DAFE-4AE8-82AF-AD2AE20B6B14/directx_Jun2010_redist.exe";
     private const string WerKeyBase = @"SOFTWARE\Microsoft\Windows\Windows Error Reporting";
 
@@ -62,7 +62,7 @@ public static class GameRuntimes
         return miss;
     }
 
-    /// <summary>Розгортає самообрами: vc*_redist /q (UAC), DirectX — через
+    /// <summary>Розгортає саморозпакувальні архіви: vc*_redist /q (UAC), DirectX — через
     /// тимчасову розпаковку і DXSETUP /silent.</summary>
     public static async Task<List<Missing>> InstallAsync(
         IReadOnlyList<Missing> items, Action<string> progress, CancellationToken ct = default)
@@ -84,7 +84,7 @@ public static class GameRuntimes
                 }
                 File.Move(file + ".part", file, true);
 
-                // самообрами лише від Microsoft: підпис перевіряємо до запуску (UAC)
+                // саморозпакувальні архіви лише від Microsoft: підпис перевіряємо до запуску (UAC)
                 if (!SignedByMicrosoft(file))
                 {
                     Log.Write($"компоненти Windows: {m.FileName} без підпису Microsoft — не запускаю");
