@@ -159,7 +159,7 @@ public class Updater
 
             foreach (var b in pending)
                 if (!string.Equals(b.Target, "pak", StringComparison.OrdinalIgnoreCase))
-                    Log.Write($"партія {b.Id}: target={b.Target} ще не підтримується (чекає на тест рыхлих файлів §3.1) — пропускаю");
+                    Log.Write($"партія {b.Id}: target={b.Target} ще не підтримується — пропускаю");
             plan.ContentBatches.AddRange(
                 pending.Where(b => string.Equals(b.Target, "pak", StringComparison.OrdinalIgnoreCase)));
         }
