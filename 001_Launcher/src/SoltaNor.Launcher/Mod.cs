@@ -119,7 +119,7 @@ public class Updater(string gameRoot)
     {
         try
         {
-            var name = Path.GetFileNameWithoutExtension("KingdomCome.exe");
+            var name = Path.GetFileNameWithoutExtension(GameLocation.ExeName);
 
             var procs = Process.GetProcessesByName(name);
             foreach (var p in procs) p.Dispose();
@@ -386,7 +386,7 @@ public class Updater(string gameRoot)
     // This launcher's add-on folder used to be `KCD2Online` and is now `NGMP`.
     private void RemoveFormerModFolder(State state)
     {
-        var dir = Path.Combine(gameRoot, "Mods/KCD2Online/".TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
+        var dir = Path.Combine(gameRoot, ModPaths.FormerModFolder.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
         foreach (var rel in state.Installed.ToList())
             if (!ModPaths.IsAllowed(rel) && ModPaths.IsRemovable(rel))
             {
