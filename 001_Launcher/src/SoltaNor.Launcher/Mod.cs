@@ -264,7 +264,7 @@ public class Updater(string gameRoot)
                     {
                         var rel = ModPaths.Normalize(f.Path);
                         long last = 0;
-                        var gzReal = await DownloadAsync($"files/{rel}.gz", TmpNameFor(rel + "|" + f.Sha256), f.GzSize, cur =>
+                        var gzFile = await DownloadAsync($"files/{rel}.gz", TmpNameFor(rel + "|" + f.Sha256), f.GzSize, cur =>
                         {
                             Interlocked.Add(ref done, cur - Interlocked.Exchange(ref last, cur));
                             ReportTotal(force: false);
@@ -272,8 +272,8 @@ public class Updater(string gameRoot)
 
                         var target = ModPaths.Full(gameRoot, rel);
                         lock (state) BackupForeign(state, rel, target);
-                        await UnpackAndVerifyAsync(gzReal, target, f.Sha256, linked.Token);
-                        File.Delete(gzReal);
+                        await UnpackAndVerifyAsync(gzFile, target, f.Sha256, linked.Token);
+                        File.Delete(gzFile);
 
                         var fi = new FileInfo(target);
                         lock (state)
