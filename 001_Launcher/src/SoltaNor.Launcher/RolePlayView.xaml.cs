@@ -1091,7 +1091,7 @@ public partial class RolePlayView : UserControl
 
     private void SupMessage_TextChanged(object sender, TextChangedEventArgs e)
     {
-        SupCounter.Text = $"{SupMessage.Text.Length} / {4000}";
+        SupCounter.Text = $"{SupMessage.Text.Length} / {SupMessage.MaxLength}";
     }
 
     private void ShowSupportStatus(string text, bool ok)
