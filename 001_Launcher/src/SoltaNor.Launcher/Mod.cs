@@ -119,7 +119,7 @@ public class Updater(string gameRoot)
     {
         try
         {
-            var name = Path.GetFileNameWithoutExtension("KingdomCome.exe");
+            var name = Path.GetFileNameWithoutExtension(GameLocation.ExeName);
 
             var procs = Process.GetProcessesByName(name);
             foreach (var p in procs) p.Dispose();
@@ -264,7 +264,7 @@ public class Updater(string gameRoot)
                     {
                         var rel = ModPaths.Normalize(f.Path);
                         long last = 0;
-                        var gzReal = await DownloadAsync($"files/{rel}.gz", TmpNameFor(rel + "|" + f.Sha256), f.GzSize, cur =>
+                        var gzFile = await DownloadAsync($"files/{rel}.gz", TmpNameFor(rel + "|" + f.Sha256), f.GzSize, cur =>
                         {
                             Interlocked.Add(ref done, cur - Interlocked.Exchange(ref last, cur));
                             ReportTotal(force: false);
@@ -272,8 +272,8 @@ public class Updater(string gameRoot)
 
                         var target = ModPaths.Full(gameRoot, rel);
                         lock (state) BackupForeign(state, rel, target);
-                        await UnpackAndVerifyAsync(gzReal, target, f.Sha256, linked.Token);
-                        File.Delete(gzReal);
+                        await UnpackAndVerifyAsync(gzFile, target, f.Sha256, linked.Token);
+                        File.Delete(gzFile);
 
                         var fi = new FileInfo(target);
                         lock (state)
@@ -386,7 +386,7 @@ public class Updater(string gameRoot)
     // This launcher's add-on folder used to be `KCD2Online` and is now `NGMP`.
     private void RemoveFormerModFolder(State state)
     {
-        var dir = Path.Combine(gameRoot, "Mods/KCD2Online/".TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
+        var dir = Path.Combine(gameRoot, ModPaths.FormerModFolder.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
         foreach (var rel in state.Installed.ToList())
             if (!ModPaths.IsAllowed(rel) && ModPaths.IsRemovable(rel))
             {
