@@ -158,7 +158,7 @@ public partial class RolePlayView : UserControl
     /// <summary>News and mod version run parallel to the game check: a dead manifest host must not stall readiness.</summary>
     private async Task StartupAsync()
     {
-        Log.Write($"start: {"Realm RP"} {StartupInfo.Version}, exe {Environment.ProcessPath}, elevated={Elevation.IsElevated}, os {Environment.OSVersion.VersionString}");
+        Log.Write($"start: Realm RP {StartupInfo.Version}, exe {Environment.ProcessPath}, elevated={Elevation.IsElevated}, os {Environment.OSVersion.VersionString}");
         var manifestFetch = Api.GetManifestAsync();
         _ = LoadNewsAsync();
         _ = CrashReporter.FlushPendingAsync();
@@ -1081,7 +1081,7 @@ public partial class RolePlayView : UserControl
             SupAttachShots.IsChecked = false;
         else if (!_supShotsTouched)
             SupAttachShots.IsChecked = true;                // default on, but only the first time: the player may clear it
-        SupShotsHint.Text = Loc.F("sup_attach_shots_none", 3);
+        SupShotsHint.Text = Loc.F("sup_attach_shots_none", SupportShots.Keep);
         SupShotsHint.Visibility = shots.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         SupSendText.Text = Loc.T(_supBusy ? "sup_sending" : "sup_send");
         if (_myTickets is not null) RenderMyTickets(_myTickets);

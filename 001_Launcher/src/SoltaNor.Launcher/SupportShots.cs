@@ -6,7 +6,7 @@ namespace SoltaNor.Launcher;
 /// <summary>The latest PrtSc shots for a support ticket: JPEG files in Brand.LocalDir\shots, the last 3 kept.</summary>
 public static class SupportShots
 {
-    private const int Keep = 3, MaxBytes = 1_500_000;
+    internal const int Keep = 3, MaxBytes = 1_500_000;
     private static readonly object Sync = new();
     private static string Dir => Path.Combine(Brand.LocalDir, "shots");
 
