@@ -297,10 +297,10 @@ public static partial class PrtScShot
         var frame = BitmapSource.Create(w, h, 96, 96,
             System.Windows.Media.PixelFormats.Bgr24, null as System.Windows.Media.Imaging.BitmapPalette, bgr, stride);
         frame.Freeze();
-        var png2 = new PngBitmapEncoder();
-        png2.Frames.Add(BitmapFrame.Create(frame));
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(frame));
         using var ms = new MemoryStream();
-        png2.Save(ms);
+        enc.Save(ms);
         return (dib, ms.ToArray());
     }
 
