@@ -295,7 +295,7 @@ public static partial class PrtScShot
             Buffer.BlockCopy(bgr, (h - 1 - y) * stride, dib, 40 + y * stride, stride);
 
         var frame = BitmapSource.Create(w, h, 96, 96,
-            System.Windows.Media.PixelFormats.Bgr24, null as System.Windows.Media.Imaging.BitmapPalette, bgr, stride);
+            System.Windows.Media.PixelFormats.Bgr24, null, bgr, stride);
         frame.Freeze();
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(frame));
