@@ -147,7 +147,7 @@ public static class ModConfig
     /// Raw reads for diagnostics; null on parse/IO error, never raises.
     public static (string? Address, string? DisplayName) Read(string gameRoot)
     {
-        string? addr = null, email = null;
+        string? addr = null, name = null;
         try
         {
             var path = GeneralCfg(gameRoot);
@@ -163,11 +163,11 @@ public static class ModConfig
                 var k = l[..eq].Trim();
                 var v = l[(eq + 1)..].Trim();
                 if (k.Equals("Address", StringComparison.OrdinalIgnoreCase)) addr = v;
-                else if (k.Equals("Display Name", StringComparison.OrdinalIgnoreCase)) email = v;
+                else if (k.Equals("Display Name", StringComparison.OrdinalIgnoreCase)) name = v;
             }
         }
         catch { }
-        return (addr, email);
+        return (addr, name);
     }
 
     /// WHGame.dll's COFF TimeDateStamp, or null when the file is missing or too mangled to read.
