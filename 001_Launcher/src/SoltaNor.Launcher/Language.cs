@@ -91,8 +91,7 @@ public static class GameLanguage
                 if (l.TrimStart().StartsWith("--")) continue;
                 if (LanguageLine.IsMatch(l))
                 {
-                    var v = l[(l.IndexOf('=') + 1)..].Trim().Trim('"');
-                    return v;    // raw value; the UI maps it back to a code
+                    return l[(l.IndexOf('=') + 1)..].Trim().Trim('"');    // raw value; the UI maps it back to a code
                 }
             }
         }
