@@ -19,8 +19,8 @@ public static class GameLauncher
 
         if (game.Distribution == "steam")
         {
-            OpenUri($"steam://rungameid/{1771300}");
-            Log.Write($"launch: steam://rungameid/{1771300} ({game.Root})");
+            OpenUri($"steam://rungameid/{GameLocation.AppId}");
+            Log.Write($"launch: steam://rungameid/{GameLocation.AppId} ({game.Root})");
             return new Started("steam", null);
         }
 
