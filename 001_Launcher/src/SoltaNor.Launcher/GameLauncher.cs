@@ -6,7 +6,7 @@ namespace SoltaNor.Launcher;
 /// <summary>Starts the game and keeps the launcher aware of a running instance.</summary>
 public static class GameLauncher
 {
-    public static string ProcessName => Path.GetFileNameWithoutExtension("KingdomCome.exe");
+    public static string ProcessName => Path.GetFileNameWithoutExtension(GameLocation.ExeName);
 
     /// <summary>
     /// Launch through the distribution's own client for Steam and Epic installs;
@@ -15,7 +15,7 @@ public static class GameLauncher
     public static Started Launch(GameInstall game)
     {
         if (!game.ExeExists)
-            throw new FileNotFoundException("KingdomCome.exe", game.Exe);
+            throw new FileNotFoundException(GameLocation.ExeName, game.Exe);
 
         if (game.Distribution == "steam")
         {
