@@ -161,7 +161,7 @@ public class Loc : INotifyPropertyChanged
         ["prtsc_saved_also"] = new[] { "Копію збережено в «Зображення\\{brand} Screenshots»", "Копия сохранена в «Изображения\\{brand} Screenshots»", "A copy is saved to Pictures\\{brand} Screenshots" },
         ["prtsc_clip_failed"] = new[] { "Буфер обміну зайнятий — скріншот не скопійовано", "Буфер обмена занят — скриншот не скопирован", "Clipboard is busy — screenshot not copied" },
         ["prtsc_failed"] = new[] { "Не вдалося зробити скріншот гри", "Не удалось сделать скриншот игры", "Couldn't take a game screenshot" },
-        ["prtsc_failed_gta_probably"] = new[] { "Скріншот не скопійовано: буфер обміну тримає інша програма. Спробуйте ще раз або ввімкніть збереження у файл", "Скриншот не скопирован: буфер обмена держит другая программа. Попробуйте ещё раз или включите сохранение в файл", "Screenshot not copied: another program holds the clipboard. Try again or turn on saving to a file" },
+        ["prtsc_clip_failed_no_file"] = new[] { "Скріншот не скопійовано: буфер обміну тримає інша програма. Спробуйте ще раз або ввімкніть збереження у файл", "Скриншот не скопирован: буфер обмена держит другая программа. Попробуйте ещё раз или включите сохранение в файл", "Screenshot not copied: another program holds the clipboard. Try again or turn on saving to a file" },
         ["set_verify"] = new[] { "Перевірити файли мода", "Проверить файлы мода", "Verify mod files" },
         ["set_open_dir"] = new[] { "Відкрити папку гри", "Открыть папку игры", "Open game folder" },
         ["set_open_logs"] = new[] { "Відкрити журнали", "Открыть журналы", "Open logs" },

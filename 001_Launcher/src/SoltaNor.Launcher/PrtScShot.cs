@@ -233,7 +233,7 @@ public static partial class PrtScShot
                   $"за {sw.ElapsedMilliseconds} мс; буфер: {(opt.Clipboard ? (clip ? "так" : "ПОМИЛКА") : "вимк.")}; " +
                   $"файл: {file ?? (opt.SaveFile ? "ПОМИЛКА" : "вимк.")}");
         if (opt.Clipboard && !clip && file == null)
-            Notify(false, Loc.T("prtsc_failed_gta_probably"), gameHwnd: game);
+            Notify(false, Loc.T("prtsc_clip_failed_no_file"), gameHwnd: game);
         else if (opt.Clipboard && !clip)
             Notify(true, Loc.T("prtsc_saved"), Loc.T("prtsc_clip_failed"), gameHwnd: game);
         else if (clip)
