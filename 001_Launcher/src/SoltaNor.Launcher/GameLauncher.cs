@@ -6,7 +6,7 @@ namespace SoltaNor.Launcher;
 /// <summary>Starts the game and keeps the launcher aware of a running instance.</summary>
 public static class GameLauncher
 {
-    public static string ProcessName => Path.GetFileNameWithoutExtension("KingdomCome.exe");
+    public static string ProcessName => Path.GetFileNameWithoutExtension(GameLocation.ExeName);
 
     /// <summary>
     /// Launch through the distribution's own client for Steam and Epic installs;
@@ -15,12 +15,12 @@ public static class GameLauncher
     public static Started Launch(GameInstall game)
     {
         if (!game.ExeExists)
-            throw new FileNotFoundException("KingdomCome.exe", game.Exe);
+            throw new FileNotFoundException(GameLocation.ExeName, game.Exe);
 
         if (game.Distribution == "steam")
         {
-            OpenUri($"steam://rungameid/{1771300}");
-            Log.Write($"launch: steam://rungameid/{1771300} ({game.Root})");
+            OpenUri($"steam://rungameid/{GameLocation.AppId}");
+            Log.Write($"launch: steam://rungameid/{GameLocation.AppId} ({game.Root})");
             return new Started("steam", null);
         }
 

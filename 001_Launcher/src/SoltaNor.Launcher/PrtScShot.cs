@@ -233,7 +233,7 @@ public static partial class PrtScShot
                   $"за {sw.ElapsedMilliseconds} мс; буфер: {(opt.Clipboard ? (clip ? "так" : "ПОМИЛКА") : "вимк.")}; " +
                   $"файл: {file ?? (opt.SaveFile ? "ПОМИЛКА" : "вимк.")}");
         if (opt.Clipboard && !clip && file == null)
-            Notify(false, Loc.T("prtsc_failed_gta_probably"), gameHwnd: game);
+            Notify(false, Loc.T("prtsc_clip_failed_no_file"), gameHwnd: game);
         else if (opt.Clipboard && !clip)
             Notify(true, Loc.T("prtsc_saved"), Loc.T("prtsc_clip_failed"), gameHwnd: game);
         else if (clip)
@@ -295,12 +295,12 @@ public static partial class PrtScShot
             Buffer.BlockCopy(bgr, (h - 1 - y) * stride, dib, 40 + y * stride, stride);
 
         var frame = BitmapSource.Create(w, h, 96, 96,
-            System.Windows.Media.PixelFormats.Bgr24, null as System.Windows.Media.Imaging.BitmapPalette, bgr, stride);
+            System.Windows.Media.PixelFormats.Bgr24, null, bgr, stride);
         frame.Freeze();
-        var png2 = new PngBitmapEncoder();
-        png2.Frames.Add(BitmapFrame.Create(frame));
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(frame));
         using var ms = new MemoryStream();
-        png2.Save(ms);
+        enc.Save(ms);
         return (dib, ms.ToArray());
     }
 
