@@ -82,7 +82,6 @@ public partial class MainWindow : Window
     /// <summary>Одно сообщение переписки в лаунчере: кто написал и когда.</summary>
     public sealed partial class MessageRow(SupportMessage m)
     {
-        private SupportMessage brk => m;
         public string Title => m.FromStaff ? Loc.T("sup_staff") : Loc.T("sup_you");
         public string Time => "  " + DateTimeOffset.FromUnixTimeSeconds(m.At).ToLocalTime().ToString("dd.MM HH:mm");
         public string Text => m.Text;

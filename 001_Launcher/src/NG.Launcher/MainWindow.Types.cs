@@ -10,17 +10,17 @@ namespace NG.Launcher
     {
         public sealed partial class MessageRow
         {
-            public Brush TitleFg => brk.FromStaff
+            public Brush TitleFg => m.FromStaff
                 ? (Brush)Application.Current.FindResource("Accent")
                 : (Brush)Application.Current.FindResource("Muted");
-            public Thickness Indent => brk.FromStaff
+            public Thickness Indent => m.FromStaff
                 ? new Thickness(0, 0, 36, 6)
                 : new Thickness(36, 0, 0, 6);
-            public Visibility TextVisibility => string.IsNullOrEmpty(brk.Text)
+            public Visibility TextVisibility => string.IsNullOrEmpty(m.Text)
                 ? Visibility.Collapsed : Visibility.Visible;
 
             public List<SupportImage> Images =>
-                (brk.Images ?? new List<SupportImage>())
+                (m.Images ?? new List<SupportImage>())
                 .Where(i => i.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                          && i.Thumb.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 .ToList();
