@@ -68,13 +68,13 @@ public partial class MainWindow : Window
 
         // непрочитанное - красный бейдж счётчиком
         public Brush StatusBg => t.Unread > 0
-            ? new SolidColorBrush(Color.FromRgb(229, 72, 77))
+            ? Res("Danger")
             : Res(t.Status == "answered" ? "AccentDim" : "Line");
         public Brush StatusFg => t.Unread > 0
             ? Brushes.White
             : Res(t.Status == "answered" ? "Accent" : "Muted");
         public Brush CardBorder => t.Unread > 0
-            ? new SolidColorBrush(Color.FromRgb(229, 72, 77))
+            ? Res("Danger")
             : Res("Line");
         public Visibility ReplyVisibility => t.Status == "closed" ? Visibility.Collapsed : Visibility.Visible;
         public List<MessageRow> Messages => t.Messages.Select(m => new MessageRow(m)).ToList();
