@@ -578,7 +578,7 @@ public partial class MainWindow
         _newAtt.CollectionChanged += (_, _) =>
         {
             SupAttachList.Visibility = _newAtt.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            SupAttachCount.Text = _newAtt.Count > 0 ? $"{_newAtt.Count} / 10" : "";
+            SupAttachCount.Text = _newAtt.Count > 0 ? $"{_newAtt.Count} / {AttachmentPrep.MaxFiles}" : "";
         };
     }
 
