@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         finally { _fileCheckMode = FileCheckMode.Normal; }
         bool ready = _state == GameState.Ready;
         Log.Write($"перевірка перед запуском: {sw.ElapsedMilliseconds} мс, файлів у маніфесті {_manifest?.Files.Count ?? 0}, " +
-                  $"виправлено {_repaired.Count}{(ready ? "" : $" — НЕ запускаю: стан {_state}, {_statusMsg.Item1}")}");
+                  $"виправлено {_repaired.Count}{(ready ? "" : $" — НЕ запускаю: стан {_state}, {_statusMsg.key}")}");
         if (_repaired.Count > 0)
             ReportRepair("prelaunch", ready ? "fixed" : "failed", null, null);
         return ready;
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         _crashStreak = 0;
         var hex = code is { } c ? "0x" + ((uint)c).ToString("X8") : "?";
         Log.Write($"перевірка після збою ({hex}, сесія {(int)session.TotalSeconds} с): перевірено {_fullVerifiedFiles}, " +
-                  $"виправлено {_repaired.Count}, стан {_state} {_statusMsg.Item1}");
+                  $"виправлено {_repaired.Count}, стан {_state} {_statusMsg.key}");
         if (_state != GameState.Ready || _fullVerifiedFiles < 0)
         {
             ReportRepair("crash", _fullVerifiedFiles < 0 ? "not_verified" : "failed", code, session);
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
                 missingDlls,
                 elevated = Elevation.IsElevated,
                 state = _state.ToString(),
-                statusMsg = _statusMsg.Item1,
+                statusMsg = _statusMsg.key,
                 trace = Log.Tail(30)
             });
         }

@@ -468,7 +468,7 @@ public partial class MainWindow
                     return (path: cand, source: "launcher.json", marker: true, cur: true);
                 var f = GameLocation.Find(cur, TimeSpan.FromSeconds(6));
                 return f.HasValue
-                    ? (path: f.Value.Item1, source: f.Value.Item2, marker: f.Value.Item3, cur: false)
+                    ? (path: f.Value.Dir, source: f.Value.From, marker: f.Value.Certain, cur: false)
                     : (path: "", source: "", marker: false, cur: false);
             });
             if (await Task.WhenAny(work, Task.Delay(TimeSpan.FromSeconds(8))) != work)
