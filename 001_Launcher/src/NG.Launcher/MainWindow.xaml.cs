@@ -496,8 +496,7 @@ public partial class MainWindow
                 return;
             }
 
-            bool marker = found.marker;
-            if (!marker && MessageBox.Show(this, Loc.F("found_game_ask", found.path),
+            if (!found.marker && MessageBox.Show(this, Loc.F("found_game_ask", found.path),
                     "TELRERIX WORLD", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
             {
                 Log.Write($"папка гри: знайдено {found.path} ({found.source}), гравець відмовився");
