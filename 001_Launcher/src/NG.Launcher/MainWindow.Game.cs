@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using NG.Shared;
-using TaskDialog = System.Windows.MessageBox;
 
 namespace NG.Launcher;
 
@@ -196,7 +195,7 @@ public partial class MainWindow : Window
         Log.Write($"гра не стартувала (0x{(uint)exitCode:X8}): бракує {(miss.Count == 0 ? "нічого (компоненти на місці)" : string.Join(", ", miss.Select(m => m.Key)))}");
         if (miss.Count == 0)
         {
-            TaskDialog.Show(this, Loc.F("rt_failed_unknown", "0x" + ((uint)exitCode).ToString("X8")), "GAME PORTAL", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, Loc.F("rt_failed_unknown", "0x" + ((uint)exitCode).ToString("X8")), "GAME PORTAL", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         await InstallRuntimesAsync(miss, "rt_ask_after_fail");
@@ -205,7 +204,7 @@ public partial class MainWindow : Window
     private async Task<bool> InstallRuntimesAsync(List<GameRuntimes.Missing> missing, string askKey)
     {
         var list = string.Join("\n", missing.Select(m => "• " + m.Name));
-        bool Yes = TaskDialog.Show(this, Loc.F(askKey, list), "GAME PORTAL", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes) == MessageBoxResult.Yes;
+        bool Yes = MessageBox.Show(this, Loc.F(askKey, list), "GAME PORTAL", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes) == MessageBoxResult.Yes;
         Log.Write("компоненти Windows: встановлення " + (Yes ? "підтверджено" : "відхилено") + " гравцем");
         if (!Yes)
         {
@@ -218,7 +217,7 @@ public partial class MainWindow : Window
         if (still.Count > 0)
         {
             Log.Write("компоненти Windows: не встановлено " + string.Join(", ", still.Select(m => m.Key)));
-            TaskDialog.Show(this, Loc.F("rt_install_failed", string.Join("\n", still.Select(m => "• " + m.Name + " — " + m.Url))), "GAME PORTAL", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, Loc.F("rt_install_failed", string.Join("\n", still.Select(m => "• " + m.Name + " — " + m.Url))), "GAME PORTAL", MessageBoxButton.OK, MessageBoxImage.Error);
             SetState(GameState.Ready, "rt_needed");
             return false;
         }
