@@ -151,9 +151,7 @@ public partial class MainWindow : Window
         catch (GameExitedEarlyException early)
         {
             int? code = early.ExitCode;
-            var sessionStarted = startedUtc;
-            var sessionUser = crashUser;
-            await OnGameExitedAsync(null, code, sessionStarted, sessionUser, ++_gameSession);
+            await OnGameExitedAsync(null, code, startedUtc, crashUser, ++_gameSession);
             if (_state == GameState.Ready && _statusMsg.key.Length == 0)
                 SetState(GameState.Ready, "st_game_closed_early");
             return;
@@ -172,9 +170,8 @@ public partial class MainWindow : Window
         try { GameIcon.Attach(p); } catch (Exception iex) { Log.Write("іконка вікна гри: " + iex.GetType().Name); }
         PaymentListener.GameRunning = true;
         try { DiscordPresence.Start(p.Id); } catch { }
-        var fire = GameProcess.WatchExit(p, () => Dispatcher.BeginInvoke(
+        _gameExitFire = GameProcess.WatchExit(p, () => Dispatcher.BeginInvoke(
             new Action(() => OnGameExitedAsync(p, null, startedUtc, crashUser, session))));
-        _gameExitFire = fire;
         StartGameWatch();
         if (_gameProcess is not null) WindowState = WindowState.Minimized;
     }
