@@ -201,9 +201,9 @@ public partial class MainWindow : Window
     private async Task<bool> InstallRuntimesAsync(List<GameRuntimes.Missing> missing, string askKey)
     {
         var list = string.Join("\n", missing.Select(m => "• " + m.Name));
-        bool Yes = MessageBox.Show(this, Loc.F(askKey, list), "GAME PORTAL", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes) == MessageBoxResult.Yes;
-        Log.Write("компоненти Windows: встановлення " + (Yes ? "підтверджено" : "відхилено") + " гравцем");
-        if (!Yes)
+        bool yes = MessageBox.Show(this, Loc.F(askKey, list), "GAME PORTAL", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes) == MessageBoxResult.Yes;
+        Log.Write("компоненти Windows: встановлення " + (yes ? "підтверджено" : "відхилено") + " гравцем");
+        if (!yes)
         {
             SetState(GameState.Ready, "rt_needed");
             return false;
