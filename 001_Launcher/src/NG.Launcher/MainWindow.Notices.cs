@@ -555,7 +555,7 @@ public partial class MainWindow
         var k = "sup_err_" + (error ?? "network");
         MessageBox.Show(this,
             Loc.T(k) == k ? Loc.F("sup_err_other", error ?? "network") : Loc.T(k),
-            "TELRERIX WORLD", MessageBoxButton.OK, MessageBoxImage.Warning);
+            "NG WORLD", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
     private ReplyState ReplyFor(long ticketId)
@@ -589,7 +589,7 @@ public partial class MainWindow
             ShowSupportStatus(msg, false);
             return;
         }
-        MessageBox.Show(this, msg, "TELRERIX WORLD", MessageBoxButton.OK, MessageBoxImage.Warning);
+        MessageBox.Show(this, msg, "NG WORLD", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
     private static string? PickImages()

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             if (stale.Count == 0)
                 return;
             Log.Write($"запуск гри: завислих копій гри {stale.Count} (pid {string.Join(",", stale.Select(GameProcess.Id))})");
-            if (MessageBox.Show(this, Loc.T("ask_kill_stale"), "TELRERIX WORLD",
+            if (MessageBox.Show(this, Loc.T("ask_kill_stale"), "NG WORLD",
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
             foreach (var p in stale)
@@ -497,7 +497,7 @@ public partial class MainWindow
             }
 
             if (!found.marker && MessageBox.Show(this, Loc.F("found_game_ask", found.path),
-                    "TELRERIX WORLD", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
+                    "NG WORLD", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
             {
                 Log.Write($"папка гри: знайдено {found.path} ({found.source}), гравець відмовився");
                 StartupTrace.Step("game_dir", $"found {found.path} ({found.source}), declined");
@@ -519,7 +519,7 @@ public partial class MainWindow
     {
         string dl = Updater.FormatSize(_plan?.DownloadBytes ?? 0);
         bool yes = MessageBox.Show(this, Loc.F("full_dl_ask", dl, _s.InstallDir),
-            "TELRERIX WORLD", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
+            "NG WORLD", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
         Log.Write($"повне завантаження ({dl}) у {_s.InstallDir}: {(yes ? "підтверджено" : "скасовано")} гравцем");
         if (!yes)
             Settings_Click(this, new RoutedEventArgs());
